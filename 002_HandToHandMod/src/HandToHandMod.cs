@@ -546,14 +546,15 @@ namespace HandToHandMod
                 amount = fromInv.StackSize;
             }
 
-            // The stack is taken out before the give attempt. On failure it is written back to the
-            // slot. Because the slot is emptied first, the taken amount goes back unchanged.
+            // The stack is taken out before the give attempt. On failure the taken amount goes back
+            // onto what stayed in the slot.
             ItemStack giveStack = fromInv.TakeOut(amount);
             // The second argument is false.
             bool gaveItems = targetPlayer.InventoryManager.TryGiveItemstack(giveStack, false);
             if (!gaveItems)
             {
-                fromInv.Itemstack = giveStack;
+                if (fromInv.Empty) fromInv.Itemstack = giveStack;
+                else fromInv.Itemstack.StackSize += giveStack.StackSize;
                 fromInv.MarkDirty();
                 return false;
             }

@@ -1,0 +1,128 @@
+// The example host: loads the four parts into the stand-in game and plays the player actions that it
+// reads, one a line, printing what the players and the log would see.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Stubs;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+
+namespace Example
+{
+    public class Host
+    {
+        readonly Game game;
+        readonly TextWriter output;
+
+        public Host(Game game, TextWriter output) { this.game = game; this.output = output; }
+
+        public static void Main(string[] args)
+        {
+            string data = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "example-" + Guid.NewGuid().ToString("N"));
+            Run(Console.In, Console.Out, data);
+        }
+
+        /// <summary>The parts: each folder beside the solution with a modinfo.json, built beside this host.</summary>
+        public static IEnumerable<Part> FindParts()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Mods.sln"))) root = Path.GetDirectoryName(root) ?? throw new DirectoryNotFoundException("Mods.sln");
+            foreach (string folder in Directory.GetDirectories(root).Where(d => File.Exists(Path.Combine(d, "modinfo.json"))).OrderBy(d => d))
+            {
+                string project = Path.GetFileNameWithoutExtension(Directory.GetFiles(folder, "*.csproj").Single());
+                yield return new Part(folder, Path.Combine(AppContext.BaseDirectory, project + ".dll"));
+            }
+        }
+
+        public static void Run(TextReader input, TextWriter output, string dataDir)
+        {
+            var game = new Game(dataDir, FindParts(), output.WriteLine);
+            game.Start();
+            var host = new Host(game, output);
+            string line;
+            while ((line = input.ReadLine()) != null)
+            {
+                int comment = line.IndexOf('#');
+                if (comment == 0 || comment > 0 && char.IsWhiteSpace(line[comment - 1])) line = line.Substring(0, comment);
+                line = line.Trim();
+                if (line.Length == 0) continue;
+                output.WriteLine("> " + line);
+                try { host.Do(line); }
+                catch (Exception e) { output.WriteLine("error: " + (e.InnerException ?? e).Message); }
+            }
+            game.Stop();
+        }
+
+        static Vec3d ParsePos(string text)
+        {
+            double[] xyz = text.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+            if (xyz.Length != 3) throw new FormatException($"{text} is not X,Y,Z");
+            return new Vec3d(xyz[0], xyz[1], xyz[2]);
+        }
+
+        static float Radians(string degrees) => (float)(double.Parse(degrees, CultureInfo.InvariantCulture) * Math.PI / 180);
+
+        public void Do(string line)
+        {
+            string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            string Arg(int i) => i < words.Length ? words[i] : throw new ArgumentException($"{words[0]}: argument {i} is missing");
+            string Rest(int i) => string.Join(' ', words.Skip(i));
+            switch (words[0])
+            {
+                case "join":
+                    game.Join(Arg(1), words.Skip(2).ToArray());
+                    break;
+                case "give":
+                {
+                    ServerPlayer player = game.Player(Arg(1));
+                    CollectibleObject collectible = game.Server.GetCollectible(new AssetLocation(Arg(2))) ?? throw new ArgumentException($"no item or block {Arg(2)}");
+                    var stack = new ItemStack(collectible, words.Length > 3 ? int.Parse(Arg(3)) : 1);
+                    string given = stack.ToString();
+                    output.WriteLine(player.Inventory.TryGiveItemstack(stack) ? $"gave {given} to {player.PlayerName}" : $"{player.PlayerName} has no room");
+                    break;
+                }
+                case "select":
+                    game.Player(Arg(1)).Inventory.ActiveHotbarSlotNumber = int.Parse(Arg(2));
+                    break;
+                case "at":
+                    game.Move(game.Player(Arg(1)).Entity.EntityId, ParsePos(Arg(2)), words.Length > 3 ? Radians(Arg(3)) : null, words.Length > 4 ? Radians(Arg(4)) : null);
+                    break;
+                case "look":
+                {
+                    var entity = game.Player(Arg(1)).Entity;
+                    Vec3d eye = entity.Pos.XYZ.Add(0, entity.LocalEyePos.Y, 0), target;
+                    var other = game.Players.FirstOrDefault(p => p.PlayerName == Arg(2))?.Entity
+                        ?? (long.TryParse(Arg(2), out long id) ? game.Server.Entities[id] : null);
+                    target = other != null ? other.Pos.XYZ.Add(0, other.SelectionHeight / 2, 0) : ParsePos(Arg(2));
+                    double dx = target.X - eye.X, dy = target.Y - eye.Y, dz = target.Z - eye.Z;
+                    game.Move(entity.EntityId, entity.Pos.XYZ, (float)Math.Atan2(dx, dz), (float)Math.Atan2(dy, Math.Sqrt(dx * dx + dz * dz)));
+                    break;
+                }
+                case "key":
+                    game.Clients[game.Player(Arg(1)).PlayerName].Key(Enum.Parse<GlKeys>(Arg(2), true), Arg(3) == "down");
+                    break;
+                case "tick":
+                    game.Tick(int.Parse(Arg(1)));
+                    break;
+                case "chat":
+                    game.Chat(game.Player(Arg(1)), Rest(2));
+                    break;
+                case "show":
+                {
+                    var inventory = game.Player(Arg(1)).Inventory;
+                    for (int i = 0; i < inventory.Hotbar.Length; i++)
+                    {
+                        if (!inventory.Hotbar[i].Empty || i == inventory.ActiveHotbarSlotNumber)
+                            output.WriteLine($"{(i == inventory.ActiveHotbarSlotNumber ? "*" : " ")}{i}: {inventory.Hotbar[i].Itemstack?.ToString() ?? "empty"}");
+                    }
+                    break;
+                }
+                default:
+                    throw new ArgumentException($"unknown verb {words[0]}");
+            }
+        }
+    }
+}

@@ -1,0 +1,60 @@
+// Stand-in for the game's modding API: the client side (Vintagestory.API.Client). Only what the
+// parts, the example host and the tests call.
+using System;
+using Vintagestory.API.Common;
+
+namespace Vintagestory.API.Client
+{
+    public delegate void NetworkServerMessageHandler<T>(T packet);
+
+    public enum HotkeyType { GUIOrOtherControls, MovementControls, CharacterControls, InventoryHotkeys, CreativeTool, DevTool }
+
+    public enum GlKeys
+    {
+        Unknown, ShiftLeft, ShiftRight, ControlLeft, ControlRight, AltLeft, AltRight, Escape, Enter, Space, Tab,
+        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, LastKey
+    }
+
+    public class KeyCombination
+    {
+        public int KeyCode;
+        public bool Ctrl, Shift, Alt;
+    }
+
+    public interface IInputAPI
+    {
+        bool[] KeyboardKeyState { get; }
+        void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false);
+        void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler);
+        bool IsHotKeyPressed(string hotkeyCode);
+    }
+
+    public interface IClientPlayer : IPlayer { }
+
+    public interface IClientWorldAccessor : IWorldAccessor
+    {
+        IClientPlayer Player { get; }
+    }
+
+    public interface IClientEventAPI : IEventAPI { }
+
+    public interface IClientNetworkChannel
+    {
+        IClientNetworkChannel RegisterMessageType<T>();
+        IClientNetworkChannel SetMessageHandler<T>(NetworkServerMessageHandler<T> handler);
+        void SendPacket<T>(T message);
+    }
+
+    public interface IClientNetworkAPI
+    {
+        IClientNetworkChannel RegisterChannel(string channelName);
+    }
+
+    public interface ICoreClientAPI : ICoreAPI
+    {
+        new IClientWorldAccessor World { get; }
+        new IClientEventAPI Event { get; }
+        IClientNetworkAPI Network { get; }
+        IInputAPI Input { get; }
+    }
+}

@@ -1,0 +1,171 @@
+// Stand-in for the game's modding API (Vintagestory.API.Common): only what the parts, the example
+// host and the tests call. Written from those calls; the real game is not on any registry.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Stubs;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+
+namespace Vintagestory.API.Common
+{
+    public enum EnumAppSide { Server = 1, Client = 2, Universal = 3 }
+    public enum EnumChatType { Notification, OwnMessage, OthersMessage, CommandSuccess, CommandError }
+    public delegate bool ActionConsumable<T>(T t1);
+
+    public interface ILogger
+    {
+        void Log(string level, string message, params object[] args);
+        void Notification(string message, params object[] args) => Log("notification", message, args);
+        void Warning(string message, params object[] args) => Log("warning", message, args);
+        void Error(string message, params object[] args) => Log("error", message, args);
+        void Debug(string message, params object[] args) => Log("debug", message, args);
+        void Event(string message, params object[] args) => Log("event", message, args);
+        void VerboseDebug(string message, params object[] args) => Log("verbosedebug", message, args);
+    }
+
+    public class ModInfo
+    {
+        public string Type { get; set; }
+        public string ModID { get; set; }
+        public string Name { get; set; }
+        public string Version { get; set; }
+    }
+
+    public class Mod
+    {
+        public ModInfo Info { get; internal set; }
+        public ILogger Logger { get; internal set; }
+        public string SourcePath { get; internal set; }
+    }
+
+    public abstract class ModSystem
+    {
+        public Mod Mod { get; internal set; }
+        public virtual bool ShouldLoad(EnumAppSide forSide) => true;
+        public virtual double ExecuteOrder() => 0.1;
+        public virtual void StartPre(ICoreAPI api) { }
+        public virtual void Start(ICoreAPI api) { }
+        public virtual void AssetsLoaded(ICoreAPI api) { }
+        public virtual void AssetsFinalize(ICoreAPI api) { }
+        public virtual void StartServerSide(ICoreServerAPI api) { }
+        public virtual void StartClientSide(ICoreClientAPI api) { }
+        public virtual void Dispose() { }
+    }
+
+    public interface IEventAPI
+    {
+        long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
+        void UnregisterGameTickListener(long listenerId);
+        long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
+        void UnregisterCallback(long listenerId);
+    }
+
+    public interface ICoreAPI
+    {
+        EnumAppSide Side { get; }
+        IWorldAccessor World { get; }
+        ILogger Logger { get; }
+        IEventAPI Event { get; }
+        string GetOrCreateDataPath(string foldername);
+    }
+
+    public interface IWorldAccessor
+    {
+        EnumAppSide Side { get; }
+        ICoreAPI Api { get; }
+        ILogger Logger { get; }
+        IPlayer[] AllOnlinePlayers { get; }
+        long ElapsedMilliseconds { get; }
+        void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection);
+    }
+
+    public interface IPlayer
+    {
+        string PlayerUID { get; }
+        string PlayerName { get; }
+        EntityPlayer Entity { get; }
+        IPlayerInventoryManager InventoryManager { get; }
+        string[] Privileges { get; }
+        bool HasPrivilege(string privilegeCode);
+    }
+
+    public interface IPlayerInventoryManager
+    {
+        ItemSlot ActiveHotbarSlot { get; }
+        int ActiveHotbarSlotNumber { get; set; }
+        bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+    }
+
+    public class EntityPlayer : Entity
+    {
+        public IPlayer Player { get; internal set; }
+        public string PlayerUID => Player?.PlayerUID;
+    }
+
+    public class BlockSelection
+    {
+        public BlockPos Position;
+        public BlockFacing Face;
+        public Vec3d HitPosition;
+    }
+
+    public class EntitySelection
+    {
+        public Entity Entity;
+        public Vec3d HitPosition;
+        public int SelectionBoxIndex;
+    }
+
+    public enum EnumAnimationBlendMode { Add, Average, AddAverage }
+
+    public class AnimationMetaData
+    {
+        public string Code;
+        public string Animation;
+        public float Weight = 1;
+        public float EaseInSpeed = 10;
+        public float EaseOutSpeed = 10;
+        public float AnimationSpeed = 1;
+        public EnumAnimationBlendMode BlendMode;
+        public Dictionary<string, float> ElementWeight = new Dictionary<string, float>();
+        public Dictionary<string, EnumAnimationBlendMode> ElementBlendMode = new Dictionary<string, EnumAnimationBlendMode>();
+        public AnimationMetaData Init() => this;
+    }
+
+    public interface IAnimationManager
+    {
+        Dictionary<string, AnimationMetaData> ActiveAnimationsByAnimCode { get; }
+        bool StartAnimation(AnimationMetaData animdata);
+        bool StartAnimation(string configCode);
+        void StopAnimation(string code);
+        bool IsAnimationActive(params string[] anims);
+    }
+
+    /// <summary>Records which animations run on an entity and tells the host of each change.</summary>
+    public class AnimationManager : IAnimationManager
+    {
+        internal Entity entity;
+        public Dictionary<string, AnimationMetaData> ActiveAnimationsByAnimCode { get; } = new Dictionary<string, AnimationMetaData>();
+
+        public bool StartAnimation(AnimationMetaData animdata)
+        {
+            string code = animdata.Code ?? animdata.Animation;
+            if (ActiveAnimationsByAnimCode.ContainsKey(code)) return false;
+            ActiveAnimationsByAnimCode[code] = animdata;
+            (entity.Api as GameSide)?.Print($"animation {code} starts on {entity.Name}");
+            return true;
+        }
+
+        public bool StartAnimation(string configCode) => StartAnimation(new AnimationMetaData { Code = configCode, Animation = configCode });
+
+        public void StopAnimation(string code)
+        {
+            if (code != null && ActiveAnimationsByAnimCode.Remove(code)) (entity.Api as GameSide)?.Print($"animation {code} stops on {entity.Name}");
+        }
+
+        public bool IsAnimationActive(params string[] anims) => anims.Any(ActiveAnimationsByAnimCode.ContainsKey);
+    }
+}
