@@ -5,9 +5,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Stubs;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 
 namespace Example
@@ -50,7 +52,7 @@ namespace Example
                 line = line.Trim();
                 if (line.Length == 0) continue;
                 output.WriteLine("> " + line);
-                try { host.Do(line); }
+                try { host.Do(line); game.Sync(); }
                 catch (Exception e) { output.WriteLine("error: " + (e.InnerException ?? e).Message); }
             }
             game.Stop();
@@ -61,6 +63,12 @@ namespace Example
             double[] xyz = text.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
             if (xyz.Length != 3) throw new FormatException($"{text} is not X,Y,Z");
             return new Vec3d(xyz[0], xyz[1], xyz[2]);
+        }
+
+        static BlockPos ParseBlockPos(string text)
+        {
+            Vec3d pos = ParsePos(text);
+            return new BlockPos((int)Math.Floor(pos.X), (int)Math.Floor(pos.Y), (int)Math.Floor(pos.Z));
         }
 
         static float Radians(string degrees) => (float)(double.Parse(degrees, CultureInfo.InvariantCulture) * Math.PI / 180);
@@ -80,6 +88,7 @@ namespace Example
                     ServerPlayer player = game.Player(Arg(1));
                     CollectibleObject collectible = game.Server.GetCollectible(new AssetLocation(Arg(2))) ?? throw new ArgumentException($"no item or block {Arg(2)}");
                     var stack = new ItemStack(collectible, words.Length > 3 ? int.Parse(Arg(3)) : 1);
+                    if (words.Length > 4) stack.Attributes = new TreeAttribute(JObject.Parse(Rest(4)));
                     string given = stack.ToString();
                     output.WriteLine(player.Inventory.TryGiveItemstack(stack) ? $"gave {given} to {player.PlayerName}" : $"{player.PlayerName} has no room");
                     break;
@@ -120,6 +129,32 @@ namespace Example
                     }
                     break;
                 }
+                case "use":
+                {
+                    BlockFacing face = BlockFacing.FromCode(Arg(3)) ?? throw new ArgumentException($"{Arg(3)} is not a face");
+                    BlockPos pos = ParseBlockPos(Arg(2));
+                    game.Use(game.Player(Arg(1)), new BlockSelection { Position = pos, Face = face, HitPosition = new Vec3d(0.5, 0.5, 0.5) });
+                    break;
+                }
+                case "setblock":
+                {
+                    Block block = game.Server.GetBlock(new AssetLocation(Arg(1))) ?? throw new ArgumentException($"no block {Arg(1)}");
+                    game.Server.SetBlock(block.BlockId, ParseBlockPos(Arg(2)));
+                    break;
+                }
+                case "block":
+                    output.WriteLine(game.Server.GetBlock(ParseBlockPos(Arg(1))).Code);
+                    break;
+                case "break":
+                    game.Break(game.Player(Arg(1)), ParseBlockPos(Arg(2)));
+                    break;
+                case "pick":
+                    output.WriteLine($"{Arg(1)} picks {game.Server.GetBlock(ParseBlockPos(Arg(2))).OnPickBlock(game.Server, ParseBlockPos(Arg(2)))}");
+                    break;
+                case "recipes":
+                    foreach (GridRecipe recipe in game.Server.GridRecipes.Where(r => words.Length < 2 || r.Name.Domain == Arg(1)))
+                        output.WriteLine($"{recipe.Name} {recipe.IngredientPattern} -> {recipe.Output.Quantity}x {recipe.Output.Code}");
+                    break;
                 default:
                     throw new ArgumentException($"unknown verb {words[0]}");
             }

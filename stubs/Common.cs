@@ -4,10 +4,23 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Stubs;
+using Vintagestory.API;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
+
+namespace Vintagestory.API
+{
+    /// <summary>What modinfo.json says of a part.</summary>
+    public class ModInfo
+    {
+        public string Type { get; set; }
+        public string ModID { get; set; }
+        public string Name { get; set; }
+        public string Version { get; set; }
+    }
+}
 
 namespace Vintagestory.API.Common
 {
@@ -24,14 +37,6 @@ namespace Vintagestory.API.Common
         void Debug(string message, params object[] args) => Log("debug", message, args);
         void Event(string message, params object[] args) => Log("event", message, args);
         void VerboseDebug(string message, params object[] args) => Log("verbosedebug", message, args);
-    }
-
-    public class ModInfo
-    {
-        public string Type { get; set; }
-        public string ModID { get; set; }
-        public string Name { get; set; }
-        public string Version { get; set; }
     }
 
     public class Mod
@@ -70,6 +75,17 @@ namespace Vintagestory.API.Common
         ILogger Logger { get; }
         IEventAPI Event { get; }
         string GetOrCreateDataPath(string foldername);
+        T LoadModConfig<T>(string filename);
+        void StoreModConfig<T>(T jsonSerializeableData, string filename);
+        void RegisterItemClass(string className, Type itemType);
+        void RegisterBlockClass(string blockClassName, Type blockType);
+    }
+
+    public interface IBlockAccessor
+    {
+        Block GetBlock(BlockPos pos);
+        Block GetBlock(AssetLocation code);
+        void SetBlock(int blockId, BlockPos pos);
     }
 
     public interface IWorldAccessor
@@ -80,6 +96,13 @@ namespace Vintagestory.API.Common
         IPlayer[] AllOnlinePlayers { get; }
         long ElapsedMilliseconds { get; }
         void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection);
+        IBlockAccessor BlockAccessor { get; }
+        List<GridRecipe> GridRecipes { get; }
+        Item GetItem(AssetLocation itemCode);
+        Block GetBlock(AssetLocation blockCode);
+        void SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+        void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1);
     }
 
     public interface IPlayer
@@ -99,7 +122,9 @@ namespace Vintagestory.API.Common
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
     }
 
-    public class EntityPlayer : Entity
+    public class EntityAgent : Entity { }
+
+    public class EntityPlayer : EntityAgent
     {
         public IPlayer Player { get; internal set; }
         public string PlayerUID => Player?.PlayerUID;

@@ -86,6 +86,50 @@ namespace Stubs
             else foreach (ServerPlayer player in Players) player.SendMessage(GlobalConstants.GeneralChatGroup, $"{from.PlayerName}: {text}", EnumChatType.OthersMessage);
         }
 
+        /// <summary>Right-click with the held item on a block face: the block's own interaction first, else
+        /// the held item's, on the player's client and then on the server.</summary>
+        public void Use(ServerPlayer player, BlockSelection blockSel)
+        {
+            GameSide client = Clients[player.PlayerName];
+            foreach ((GameSide side, IPlayer byPlayer) in new (GameSide, IPlayer)[] { (client, client.Player), (Server, player) })
+            {
+                if (side.GetBlock(blockSel.Position).OnBlockInteractStart(side, byPlayer, blockSel)) continue;
+                ItemSlot slot = byPlayer.InventoryManager.ActiveHotbarSlot;
+                var handling = EnumHandHandling.NotHandled;
+                slot.Itemstack?.Collectible.OnHeldInteractStart(slot, byPlayer.Entity, blockSel, null, true, ref handling);
+                if (handling != EnumHandHandling.NotHandled) slot.Itemstack?.Collectible.OnHeldInteractStop(0, slot, byPlayer.Entity, blockSel, null);
+            }
+        }
+
+        /// <summary>The player breaks a block: it turns to air and its drops go to the player, or fall where it stood.</summary>
+        public void Break(ServerPlayer player, BlockPos pos)
+        {
+            ItemStack[] drops = Server.GetBlock(pos).GetDrops(Server, pos, player, 1);
+            Server.SetBlock(0, pos);
+            foreach (ItemStack drop in drops.Where(d => d != null && d.StackSize > 0))
+            {
+                string given = drop.ToString();
+                if (player.Inventory.TryGiveItemstack(drop)) Output($"{player.PlayerName} gets {given}");
+                else Server.SpawnItemEntity(drop, pos.ToVec3d());
+            }
+        }
+
+        /// <summary>Copies each client's view of its own hotbar from the server's, where they differ.</summary>
+        public void Sync()
+        {
+            foreach (GameSide client in Clients.Values)
+            {
+                PlayerInventoryManager truth = client.Owner.Inventory, copy = client.OwnInventory;
+                copy.ActiveHotbarSlotNumber = truth.ActiveHotbarSlotNumber;
+                for (int i = 0; i < truth.Hotbar.Length; i++)
+                {
+                    ItemStack stack = truth.Hotbar[i].Itemstack;
+                    if (stack?.ToString() != copy.Hotbar[i].Itemstack?.ToString())
+                        copy.Hotbar[i].Itemstack = stack == null ? null : client.CopyOf(stack);
+                }
+            }
+        }
+
         internal void Queue(Action delivery) => packets.Enqueue(delivery);
 
         /// <summary>Advances time in steps: timers of every side, held keys, then the packets sent.</summary>
@@ -96,6 +140,7 @@ namespace Stubs
                 ElapsedMilliseconds += Math.Min(StepMs, ms - done);
                 foreach (GameSide side in Sides.ToList()) side.RunTimers();
                 while (packets.Count > 0) packets.Dequeue()();
+                Sync();
             }
         }
     }

@@ -9,6 +9,7 @@ using System.Runtime.Loader;
 using Newtonsoft.Json;
 using ProtoBuf;
 using ProtoBuf.Meta;
+using Vintagestory.API;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
@@ -30,6 +31,8 @@ namespace Stubs
         public readonly ServerPlayer Owner;
         public readonly List<ModSystem> Systems = new List<ModSystem>();
         public readonly Dictionary<long, Entity> Entities = new Dictionary<long, Entity>();
+        /// <summary>The client's copy of its own player's hotbar, made from the server's.</summary>
+        public readonly PlayerInventoryManager OwnInventory = new PlayerInventoryManager();
         readonly Dictionary<string, ClientPlayer> views = new Dictionary<string, ClientPlayer>();
 
         public GameSide(Game game, EnumAppSide side, ServerPlayer owner)
@@ -64,23 +67,18 @@ namespace Stubs
             foreach (ModSystem system in Systems) system.Start(this);
             AddGameContent();
             foreach (Part part in Game.Parts) LoadAssets(part);
+            if (Side == EnumAppSide.Client)
+            {
+                GridRecipes = Game.Server.GridRecipes.ToList();
+                foreach (var block in Game.Server.placed) placed[block.Key] = block.Value;
+            }
+            foreach (CollectibleObject collectible in Items.Concat<CollectibleObject>(Blocks)) collectible.OnLoaded(this);
             foreach (ModSystem system in Systems) system.AssetsLoaded(this);
             foreach (ModSystem system in Systems) system.AssetsFinalize(this);
             foreach (ModSystem system in Systems)
             {
                 if (Side == EnumAppSide.Server) system.StartServerSide(this);
                 else system.StartClientSide(this);
-            }
-        }
-
-        void LoadAssets(Part part)
-        {
-            string assets = Path.Combine(part.Folder, "assets");
-            if (!Directory.Exists(assets)) return;
-            foreach (string domainDir in Directory.GetDirectories(assets))
-            {
-                string lang = Path.Combine(domainDir, "lang", "en.json");
-                if (File.Exists(lang)) Lang.Load(Path.GetFileName(domainDir), lang);
             }
         }
 
@@ -129,6 +127,9 @@ namespace Stubs
             if (copy is EntityPlayer playerCopy) playerCopy.Player = View(((EntityPlayer)original).Player as ServerPlayer);
             Entities[copy.EntityId] = copy;
         }
+
+        /// <summary>This side's stack of the same collectible, quantity and attributes.</summary>
+        public ItemStack CopyOf(ItemStack stack) => new ItemStack(GetCollectible(stack.Collectible.Code), stack.StackSize) { Attributes = stack.Attributes.Clone() };
 
         /// <summary>On a client, an entity is loaded only within tracking range of its own player.</summary>
         public bool IsLoaded(Entity entity) =>
@@ -315,7 +316,7 @@ namespace Stubs
         public string PlayerName => Of.PlayerName;
         public string[] Privileges => Of.Privileges;
         public bool HasPrivilege(string privilegeCode) => Of.HasPrivilege(privilegeCode);
-        public IPlayerInventoryManager InventoryManager => Of.InventoryManager;
+        public IPlayerInventoryManager InventoryManager => Of == side.Owner ? side.OwnInventory : Of.InventoryManager;
 
         public EntityPlayer Entity =>
             side.Entities.TryGetValue(Of.Entity.EntityId, out var copy) && side.IsLoaded(copy) ? (EntityPlayer)copy : null;

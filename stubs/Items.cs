@@ -3,6 +3,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json.Linq;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
@@ -30,12 +34,31 @@ namespace Vintagestory.API.Common
         public static bool operator !=(AssetLocation a, AssetLocation b) => !(a == b);
     }
 
+    public enum EnumHandHandling { NotHandled, Handled, PreventDefault, PreventDefaultAction, PreventDefaultAnimation }
+
+    /// <summary>A variant state by group; a group that the code doesn't have reads as null.</summary>
+    public class VariantDictionary : Dictionary<string, string>
+    {
+        public new string this[string key] => TryGetValue(key, out var value) ? value : null;
+    }
+
     public abstract class CollectibleObject
     {
         public int Id;
         public AssetLocation Code;
         public int MaxStackSize = 64;
+        public VariantDictionary Variant = new VariantDictionary();
+        public JsonObject Attributes = new JsonObject(null);
+        protected ICoreAPI api;
         public abstract EnumItemClass ItemClass { get; }
+
+        internal void SetApi(ICoreAPI coreApi) => api = coreApi;
+        public string FirstCodePart(int partNum = 0) => Code.Path.Split('-') is var parts && partNum < parts.Length ? parts[partNum] : null;
+        public string LastCodePart(int posFromRight = 0) => Code.Path.Split('-') is var parts && posFromRight < parts.Length ? parts[parts.Length - 1 - posFromRight] : null;
+
+        public virtual void OnLoaded(ICoreAPI api) { this.api = api; }
+        public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling) { }
+        public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
     }
 
     public class Item : CollectibleObject
@@ -47,7 +70,13 @@ namespace Vintagestory.API.Common
     public class Block : CollectibleObject
     {
         public int BlockId => Id;
+        /// <summary>Whether each face, by BlockFacing index, is solid to build against.</summary>
+        public bool[] SideSolid = new bool[6];
         public override EnumItemClass ItemClass => EnumItemClass.Block;
+
+        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
+        public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos) => new ItemStack(this);
+        public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) => new[] { new ItemStack(this) };
     }
 
     public class ItemStack
@@ -58,12 +87,16 @@ namespace Vintagestory.API.Common
         public ItemStack() { }
         public ItemStack(CollectibleObject collectible, int stacksize = 1) { Collectible = collectible; StackSize = stacksize; }
 
+        public ITreeAttribute Attributes = new TreeAttribute();
+        public ITreeAttribute TempAttributes = new TreeAttribute();
+        public JsonObject ItemAttributes => Collectible.Attributes;
+
         public EnumItemClass Class => Collectible.ItemClass;
         public int Id => Collectible.Id;
         public Item Item => Collectible as Item;
         public Block Block => Collectible as Block;
-        public ItemStack Clone() => new ItemStack(Collectible, StackSize);
-        public override string ToString() => $"{StackSize}x {Collectible?.Code}";
+        public ItemStack Clone() => new ItemStack(Collectible, StackSize) { Attributes = Attributes.Clone() };
+        public override string ToString() => $"{StackSize}x {Collectible?.Code}" + (Attributes.ToString() is var json && json != "{}" ? " " + json : "");
     }
 
     public class ItemSlot
@@ -104,13 +137,13 @@ namespace Vintagestory.API.Common
         {
             if (itemstack == null || itemstack.StackSize <= 0) return false;
             int room = Hotbar.Sum(s => s.Empty ? itemstack.Collectible.MaxStackSize
-                : s.Itemstack.Collectible == itemstack.Collectible ? Math.Max(0, s.MaxSlotStackSize - s.StackSize) : 0);
+                : s.Itemstack.Collectible == itemstack.Collectible && s.Itemstack.Attributes.ToString() == itemstack.Attributes.ToString() ? Math.Max(0, s.MaxSlotStackSize - s.StackSize) : 0);
             if (room < itemstack.StackSize) return false;
             foreach (ItemSlot slot in Hotbar.Where(s => !s.Empty).Concat(Hotbar.Where(s => s.Empty)))
             {
                 if (itemstack.StackSize == 0) break;
-                if (slot.Empty) slot.Itemstack = new ItemStack(itemstack.Collectible, 0);
-                else if (slot.Itemstack.Collectible != itemstack.Collectible) continue;
+                if (slot.Empty) slot.Itemstack = new ItemStack(itemstack.Collectible, 0) { Attributes = itemstack.Attributes.Clone() };
+                else if (slot.Itemstack.Collectible != itemstack.Collectible || slot.Itemstack.Attributes.ToString() != itemstack.Attributes.ToString()) continue;
                 int moved = Math.Min(itemstack.StackSize, slot.MaxSlotStackSize - slot.StackSize);
                 slot.Itemstack.StackSize += moved;
                 itemstack.StackSize -= moved;

@@ -17,6 +17,13 @@ namespace Tests
             return output.ToString();
         }
 
+        /// <summary>The line printed right after each echo of this action.</summary>
+        public static string[] After(string output, string action)
+        {
+            string[] lines = output.Split('\n');
+            return lines.Select((line, i) => (line, i)).Where(l => l.line == "> " + action && l.i + 1 < lines.Length).Select(l => lines[l.i + 1]).ToArray();
+        }
+
         public static int Count(string output, string text) => output.Split('\n').Count(l => l.Contains(text));
     }
 }

@@ -21,12 +21,12 @@ namespace syvafen
     public class syvafenModSystem : ModSystem
     {
         /// <summary>
-        /// Static so that the settings read in StartPre are still there when Start runs.
+        /// Static so that the settings read in StartPre are still there when the recipes are trimmed.
         /// </summary>
         public static HolderConfig Config;
 
         /// <summary>
-        /// StartPre runs before Start, so Config is already set when Start reads HolderRecipeType.
+        /// StartPre runs first, so Config is already set when AssetsFinalize reads HolderRecipeType.
         /// </summary>
         public override void StartPre(ICoreAPI api)
         {
@@ -61,26 +61,6 @@ namespace syvafen
         {
             base.Start(api);
 
-            // Normalize and validate the recipe type
-            string selected = Config.HolderRecipeType?.Trim().ToLowerInvariant();
-
-            // The value is logged after trimming and lowercasing, so " Clay " shows up here as
-            // "clay".
-            api.World.Logger.Notification($"NDLTorchholders: Selected recipe = {selected}");
-
-            // Step 1: Remove the OPPOSITE recipe group
-            int removed = api.World.GridRecipes.RemoveAll(r =>
-                r.Name != null &&
-                r.Name.Domain == "syvafen" &&
-                (
-                    (selected == "default" && r.IngredientPattern != "ST") ||
-                    (selected == "clay" && r.IngredientPattern != "NST")
-                )
-            );
-            // Only the values "default" and "clay" remove anything. Any other value, or a null
-            // one, leaves every syvafen recipe in place and logs 0.
-            api.World.Logger.Notification($"NDLTorchholders: Removed {removed} recipes");
-
             // Register item class
             api.RegisterItemClass(Mod.Info.ModID + ".WoodenHolder", typeof(src.legacy.WoodenHolder));
 
@@ -101,6 +81,33 @@ namespace syvafen
             api.RegisterBlockClass(Mod.Info.ModID + ".LegacyGroundHolderFilled", typeof(syvafen.src.legacy.LegacyGroundHolderFilled));
             api.RegisterBlockClass(Mod.Info.ModID + ".LegacyHangingHolderEmpty", typeof(syvafen.src.legacy.LegacyHangingHolderEmpty));
             api.RegisterBlockClass(Mod.Info.ModID + ".LegacyHangingHolderFilled", typeof(syvafen.src.legacy.LegacyHangingHolderFilled));
+        }
+
+        /// <summary>
+        /// Grid recipes load in the asset phase, after every mod's Start, so they are trimmed here,
+        /// once they are there.
+        /// </summary>
+        public override void AssetsFinalize(ICoreAPI api)
+        {
+            // Normalize and validate the recipe type
+            string selected = Config.HolderRecipeType?.Trim().ToLowerInvariant();
+
+            // The value is logged after trimming and lowercasing, so " Clay " shows up here as
+            // "clay".
+            api.World.Logger.Notification($"NDLTorchholders: Selected recipe = {selected}");
+
+            // Step 1: Remove the OPPOSITE recipe group
+            int removed = api.World.GridRecipes.RemoveAll(r =>
+                r.Name != null &&
+                r.Name.Domain == "syvafen" &&
+                (
+                    (selected == "default" && r.IngredientPattern != "ST") ||
+                    (selected == "clay" && r.IngredientPattern != "NST")
+                )
+            );
+            // Only the values "default" and "clay" remove anything. Any other value, or a null
+            // one, leaves every syvafen recipe in place and logs 0.
+            api.World.Logger.Notification($"NDLTorchholders: Removed {removed} recipes");
         }
 
         /// <summary>
