@@ -9,6 +9,7 @@ using Newtonsoft.Json.Linq;
 using Stubs;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 
@@ -129,6 +130,9 @@ namespace Example
                     }
                     break;
                 }
+                case "use" when words.Length < 3 || !Arg(2).Contains(','):
+                    game.Use(game.Player(Arg(1)), long.Parse(Arg(2)), words.Length > 3 ? Arg(3) : null);
+                    break;
                 case "use":
                 {
                     BlockFacing face = BlockFacing.FromCode(Arg(3)) ?? throw new ArgumentException($"{Arg(3)} is not a face");
@@ -136,6 +140,26 @@ namespace Example
                     game.Use(game.Player(Arg(1)), new BlockSelection { Position = pos, Face = face, HitPosition = new Vec3d(0.5, 0.5, 0.5) });
                     break;
                 }
+                case "spawn":
+                {
+                    Entity entity = game.Server.CreateEntity(game.Server.GetEntityType(new AssetLocation(Arg(1))) ?? throw new ArgumentException($"no entity type {Arg(1)}"));
+                    Vec3d pos = ParsePos(Arg(2));
+                    entity.Pos.SetPos(pos.X, pos.Y, pos.Z);
+                    game.Spawn(entity);
+                    break;
+                }
+                case "entity":
+                {
+                    Entity entity = game.Server.Entities[long.Parse(Arg(1))];
+                    var attachable = entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorAttachable>();
+                    output.WriteLine($"{entity.Code} #{entity.EntityId} at {entity.Pos.XYZ} watched {entity.WatchedAttributes}"
+                        + (attachable == null ? "" : " attached " + string.Join(", ", attachable.SlotNames.Select((n, i) => $"{n}: {attachable.Slots[i].Itemstack?.ToString() ?? "empty"}"))));
+                    break;
+                }
+                case "attach":
+                case "detach":
+                    output.WriteLine(game.Attach(game.Player(Arg(1)), long.Parse(Arg(2)), Arg(3), words[0] == "attach"));
+                    break;
                 case "setblock":
                 {
                     Block block = game.Server.GetBlock(new AssetLocation(Arg(1))) ?? throw new ArgumentException($"no block {Arg(1)}");

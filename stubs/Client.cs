@@ -31,6 +31,17 @@ namespace Vintagestory.API.Client
 
     public interface IClientPlayer : IPlayer { }
 
+    public class TextureAtlasPosition
+    {
+        public int atlasTextureId;
+    }
+
+    public interface ITextureAtlasAPI
+    {
+        /// <summary>The id of a texture in the atlas, inserting it first if needed; throws for a texture that no asset folder holds.</summary>
+        bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos, float alphaTest = 0);
+    }
+
     public interface IClientWorldAccessor : IWorldAccessor
     {
         IClientPlayer Player { get; }
@@ -56,5 +67,6 @@ namespace Vintagestory.API.Client
         new IClientEventAPI Event { get; }
         IClientNetworkAPI Network { get; }
         IInputAPI Input { get; }
+        ITextureAtlasAPI EntityTextureAtlas { get; }
     }
 }

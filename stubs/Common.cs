@@ -79,6 +79,10 @@ namespace Vintagestory.API.Common
         void StoreModConfig<T>(T jsonSerializeableData, string filename);
         void RegisterItemClass(string className, Type itemType);
         void RegisterBlockClass(string blockClassName, Type blockType);
+        void RegisterEntity(string className, Type entity);
+        void RegisterEntityBehaviorClass(string className, Type entityBehavior);
+        void RegisterCollectibleBehaviorClass(string className, Type collectibleBehavior);
+        void RegisterMountable(string className, Vintagestory.GameContent.GetMountableDelegate mountableInstancer);
     }
 
     public interface IBlockAccessor
@@ -102,6 +106,10 @@ namespace Vintagestory.API.Common
         Block GetBlock(AssetLocation blockCode);
         void SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
         void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        IClassRegistryAPI ClassRegistry { get; }
+        EntityProperties GetEntityType(AssetLocation entityCode);
+        void SpawnEntity(Entity entity);
         void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1);
     }
 
@@ -122,7 +130,44 @@ namespace Vintagestory.API.Common
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
     }
 
-    public class EntityAgent : Entity { }
+    public class EntityControls
+    {
+        public bool Sneak, CtrlKey, ShiftKey;
+    }
+
+    public class EntityAgent : Entity
+    {
+        public EntityControls Controls = new EntityControls();
+    }
+
+    public enum EnumHandling { PassThrough, Handled, PreventDefault, PreventSubsequent }
+    public enum EnumInteractMode { Attack, Interact }
+    public class DamageSource { }
+
+    public abstract class CollectibleBehavior
+    {
+        protected CollectibleObject collObj;
+        public CollectibleBehavior(CollectibleObject collObj) { this.collObj = collObj; }
+        public virtual void OnLoaded(ICoreAPI api) { }
+    }
+
+    public class Shape { }
+
+    public class BakedCompositeTexture
+    {
+        public int TextureSubId;
+    }
+
+    public class CompositeTexture
+    {
+        [Newtonsoft.Json.JsonConverter(typeof(AssetLocationConverter))] public AssetLocation Base;
+        public BakedCompositeTexture Baked;
+    }
+
+    public interface IClassRegistryAPI
+    {
+        Entity CreateEntity(EntityProperties entityType);
+    }
 
     public class EntityPlayer : EntityAgent
     {

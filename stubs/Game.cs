@@ -6,7 +6,9 @@ using System.IO;
 using System.Linq;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
 using Vintagestory.API.Server;
 
 namespace Stubs
@@ -61,10 +63,36 @@ namespace Stubs
             var client = new GameSide(this, EnumAppSide.Client, player);
             Clients[name] = client;
             client.Load();
-            foreach (ServerPlayer other in Players) client.AddCopy(other.Entity);
+            foreach (Entity entity in Server.Entities.Values.ToList()) client.AddCopy(entity);
             foreach (GameSide other in Clients.Values.Where(c => c != client)) other.AddCopy(player.Entity);
             Server.Logger.Notification($"{name} joins");
             return player;
+        }
+
+        /// <summary>The server spawns an entity; each client gets its copy, which follows the server's watched attributes.</summary>
+        public void Spawn(Entity entity)
+        {
+            entity.EntityId = nextEntityId++;
+            entity.Initialize(entity.Properties, Server);
+            Server.Entities[entity.EntityId] = entity;
+            entity.WatchedAttributes.OnDirty = path =>
+            {
+                object value = entity.WatchedAttributes.Get(path);
+                Queue(() =>
+                {
+                    foreach (GameSide client in Clients.Values)
+                        if (client.Entities.TryGetValue(entity.EntityId, out var copy)) copy.WatchedAttributes.Receive(path, value);
+                });
+            };
+            Server.Print($"entity {entity.Name} spawned at {entity.Pos.XYZ}");
+            foreach (GameSide client in Clients.Values) client.AddCopy(entity);
+        }
+
+        public void Despawn(Entity entity)
+        {
+            foreach (GameSide side in Sides)
+                if (side.Entities.Remove(entity.EntityId, out var removed)) removed.Alive = false;
+            Server.Print($"entity {entity.Name} is gone");
         }
 
         /// <summary>Puts an entity, on the server and every client, at a position and view.</summary>
@@ -82,7 +110,14 @@ namespace Stubs
         /// <summary>A chat line goes to every player; a /command to the server's commands.</summary>
         public void Chat(ServerPlayer from, string text)
         {
-            if (text.StartsWith("/")) from.SendMessage(GlobalConstants.GeneralChatGroup, $"Unknown command {text}", EnumChatType.CommandError);
+            if (text.StartsWith("/"))
+            {
+                string[] words = text.Substring(1).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                TextCommandResult result = words.Length > 0 && Server.Commands.TryGetValue(words[0], out var command)
+                    ? command.Run(from, words, 1) : TextCommandResult.Error($"Unknown command {text}");
+                from.SendMessage(GlobalConstants.GeneralChatGroup, result.StatusMessage,
+                    result.Status == EnumCommandStatus.Success ? EnumChatType.CommandSuccess : EnumChatType.CommandError);
+            }
             else foreach (ServerPlayer player in Players) player.SendMessage(GlobalConstants.GeneralChatGroup, $"{from.PlayerName}: {text}", EnumChatType.OthersMessage);
         }
 
@@ -101,6 +136,40 @@ namespace Stubs
             }
         }
 
+        /// <summary>Right-click on an entity: on one of its attachment slots, the attached item's interaction;
+        /// else the held item's, and if that doesn't handle it, the entity's own; on the client and then the server.</summary>
+        public void Use(ServerPlayer player, long entityId, string slotName)
+        {
+            GameSide client = Clients[player.PlayerName];
+            foreach ((GameSide side, IPlayer byPlayer) in new (GameSide, IPlayer)[] { (client, client.Player), (Server, player) })
+            {
+                if (!side.Entities.TryGetValue(entityId, out var entity)) throw new ArgumentException($"no entity {entityId}");
+                Vec3d hit = entity.Pos.XYZ.Add(0, entity.SelectionHeight / 2, 0);
+                if (slotName != null)
+                {
+                    var attachable = entity.GetBehavior<EntityBehaviorAttachable>();
+                    attachable.Interact(Array.IndexOf(attachable.SlotNames, slotName), byPlayer.Entity, hit);
+                    continue;
+                }
+                ItemSlot slot = byPlayer.InventoryManager.ActiveHotbarSlot;
+                var handling = EnumHandHandling.NotHandled;
+                slot.Itemstack?.Collectible.OnHeldInteractStart(slot, byPlayer.Entity, null, new EntitySelection { Entity = entity, HitPosition = hit }, true, ref handling);
+                if (handling == EnumHandHandling.NotHandled) entity.OnInteract(byPlayer.Entity, slot, hit, EnumInteractMode.Interact);
+            }
+        }
+
+        /// <summary>The player attaches the held item to a named slot of an entity, or takes it off again.</summary>
+        public string Attach(ServerPlayer player, long entityId, string slotName, bool attach)
+        {
+            var attachable = Server.Entities[entityId].GetBehavior<EntityBehaviorAttachable>() ?? throw new ArgumentException($"entity {entityId} takes no attachments");
+            int index = Array.IndexOf(attachable.SlotNames, slotName);
+            if (index < 0) throw new ArgumentException($"entity {entityId} has no slot {slotName}");
+            if (attach) return attachable.TryAttach(index, player.Inventory.ActiveHotbarSlot, player.Entity) ? "attached" : "not attached";
+            ItemStack taken = attachable.TryDetach(index, player.Entity);
+            if (taken != null && !player.Inventory.TryGiveItemstack(taken)) Server.SpawnItemEntity(taken, Server.Entities[entityId].Pos.XYZ);
+            return taken != null ? "detached" : "not detached";
+        }
+
         /// <summary>The player breaks a block: it turns to air and its drops go to the player, or fall where it stood.</summary>
         public void Break(ServerPlayer player, BlockPos pos)
         {
@@ -114,9 +183,20 @@ namespace Stubs
             }
         }
 
-        /// <summary>Copies each client's view of its own hotbar from the server's, where they differ.</summary>
+        /// <summary>Copies each client's view of its own hotbar and of attached items from the server's, where they differ.</summary>
         public void Sync()
         {
+            foreach (Entity entity in Server.Entities.Values)
+            {
+                if (entity.GetBehavior<EntityBehaviorAttachable>() is not { } truth) continue;
+                foreach (GameSide client in Clients.Values)
+                {
+                    if (client.Entities.TryGetValue(entity.EntityId, out var copy) && copy.GetBehavior<EntityBehaviorAttachable>() is { } mirror)
+                        for (int i = 0; i < truth.Slots.Length; i++)
+                            if (truth.Slots[i].Itemstack?.ToString() != mirror.Slots[i].Itemstack?.ToString())
+                                mirror.Slots[i].Itemstack = truth.Slots[i].Empty ? null : client.CopyOf(truth.Slots[i].Itemstack);
+                }
+            }
             foreach (GameSide client in Clients.Values)
             {
                 PlayerInventoryManager truth = client.Owner.Inventory, copy = client.OwnInventory;

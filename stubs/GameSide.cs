@@ -20,7 +20,7 @@ using Vintagestory.API.Server;
 namespace Stubs
 {
     public partial class GameSide : ICoreServerAPI, ICoreClientAPI, IServerWorldAccessor, IClientWorldAccessor,
-        IServerEventAPI, IClientEventAPI, IServerNetworkAPI, IClientNetworkAPI, IInputAPI, ILogger
+        IServerEventAPI, IClientEventAPI, IServerNetworkAPI, IClientNetworkAPI, IInputAPI, ILogger, IChatCommandApi
     {
         /// <summary>How far a client sees other players' entities.</summary>
         public const double TrackingRange = 128;
@@ -40,6 +40,7 @@ namespace Stubs
             Game = game;
             Side = side;
             Owner = owner;
+            if (owner != null) Atlas = new EntityAtlas(this);
         }
 
         public string Name => Owner == null ? "server" : "client " + Owner.PlayerName;
@@ -105,6 +106,10 @@ namespace Stubs
 
         public string GetOrCreateDataPath(string foldername) => Directory.CreateDirectory(Path.Combine(Game.DataPath, foldername)).FullName;
 
+        public readonly Dictionary<string, ChatCommand> Commands = new Dictionary<string, ChatCommand>();
+        public IChatCommandApi ChatCommands => this;
+        public IChatCommand Create(string name) => Commands[name] = new ChatCommand(name, null);
+
         // ---- world ----
 
         public ICoreAPI Api => this;
@@ -112,21 +117,7 @@ namespace Stubs
         public IClientPlayer Player => Owner == null ? null : View(Owner);
         public IPlayer[] AllOnlinePlayers => Owner == null ? Game.Players.ToArray() : Game.Players.Select(View).ToArray();
 
-        ClientPlayer View(ServerPlayer player) => views.TryGetValue(player.PlayerUID, out var view) ? view : views[player.PlayerUID] = new ClientPlayer(this, player);
-
-        /// <summary>Makes this client's copy of a server entity.</summary>
-        internal void AddCopy(Entity original)
-        {
-            var copy = (Entity)Activator.CreateInstance(original.GetType());
-            copy.EntityId = original.EntityId;
-            copy.Code = original.Code;
-            copy.Api = this;
-            copy.Pos.SetPos(original.Pos.X, original.Pos.Y, original.Pos.Z);
-            copy.Pos.Yaw = original.Pos.Yaw;
-            copy.Pos.Pitch = original.Pos.Pitch;
-            if (copy is EntityPlayer playerCopy) playerCopy.Player = View(((EntityPlayer)original).Player as ServerPlayer);
-            Entities[copy.EntityId] = copy;
-        }
+        internal ClientPlayer View(ServerPlayer player) => views.TryGetValue(player.PlayerUID, out var view) ? view : views[player.PlayerUID] = new ClientPlayer(this, player);
 
         /// <summary>This side's stack of the same collectible, quantity and attributes.</summary>
         public ItemStack CopyOf(ItemStack stack) => new ItemStack(GetCollectible(stack.Collectible.Code), stack.StackSize) { Attributes = stack.Attributes.Clone() };
@@ -292,6 +283,11 @@ namespace Stubs
         public void Key(GlKeys key, bool down)
         {
             KeyboardKeyState[(int)key] = down;
+            foreach (EntityAgent agent in new[] { Owner.Entity, Entities[Owner.Entity.EntityId] })
+            {
+                ((EntityAgent)agent).Controls.CtrlKey = Down(GlKeys.ControlLeft);
+                ((EntityAgent)agent).Controls.ShiftKey = ((EntityAgent)agent).Controls.Sneak = Down(GlKeys.ShiftLeft);
+            }
             foreach (HotKey hotkey in hotkeys.Values)
             {
                 if (!IsPressed(hotkey)) hotkey.NextRepeat = long.MaxValue;

@@ -49,6 +49,7 @@ namespace Vintagestory.API.Common
         public int MaxStackSize = 64;
         public VariantDictionary Variant = new VariantDictionary();
         public JsonObject Attributes = new JsonObject(null);
+        public CollectibleBehavior[] CollectibleBehaviors = new CollectibleBehavior[0];
         protected ICoreAPI api;
         public abstract EnumItemClass ItemClass { get; }
 
@@ -56,7 +57,11 @@ namespace Vintagestory.API.Common
         public string FirstCodePart(int partNum = 0) => Code.Path.Split('-') is var parts && partNum < parts.Length ? parts[partNum] : null;
         public string LastCodePart(int posFromRight = 0) => Code.Path.Split('-') is var parts && posFromRight < parts.Length ? parts[parts.Length - 1 - posFromRight] : null;
 
-        public virtual void OnLoaded(ICoreAPI api) { this.api = api; }
+        public virtual void OnLoaded(ICoreAPI api)
+        {
+            this.api = api;
+            foreach (CollectibleBehavior behavior in CollectibleBehaviors) behavior.OnLoaded(api);
+        }
         public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling) { }
         public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
     }

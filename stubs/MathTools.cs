@@ -22,6 +22,11 @@ namespace Vintagestory.API.MathTools
         public override string ToString() => $"{X:0.##},{Y:0.##},{Z:0.##}";
     }
 
+    public static class GameMath
+    {
+        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+    }
+
     public class BlockPos : IEquatable<BlockPos>
     {
         public int X, Y, Z;

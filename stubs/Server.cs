@@ -35,5 +35,6 @@ namespace Vintagestory.API.Server
         new IServerWorldAccessor World { get; }
         new IServerEventAPI Event { get; }
         IServerNetworkAPI Network { get; }
+        IChatCommandApi ChatCommands { get; }
     }
 }

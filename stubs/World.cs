@@ -28,6 +28,7 @@ namespace Stubs
             foreach (string code in new[] { "air", "rock-granite", "planks-oak", "planks-birch", "torch-basic-lit-up" })
                 Add(new Block { Code = new AssetLocation(code), SideSolid = Enumerable.Repeat(code.StartsWith("rock") || code.StartsWith("planks"), 6).ToArray() });
             foreach (string code in new[] { "stick", "clay-blue" }) Add(new Item { Code = new AssetLocation(code) });
+            RegisterEntityBehaviorClass("attachable", typeof(Vintagestory.GameContent.EntityBehaviorAttachable));
         }
 
         void Add(CollectibleObject collectible)
@@ -71,6 +72,7 @@ namespace Stubs
                 collectible.Variant = variant;
                 collectible.MaxStackSize = (int?)Prop(json, "maxStackSize") ?? 64;
                 collectible.Attributes = new JsonObject(Prop(json, "attributes"));
+                collectible.CollectibleBehaviors = MakeBehaviors(collectible, Prop(json, "behaviors"));
                 if (collectible is Block block && Prop(json, "sideSolid") is JObject solid)
                     block.SideSolid = BlockFacing.ALLFACES.Select(f => (bool?)Prop(solid, f.Code) ?? (bool?)Prop(solid, "all") ?? true).ToArray();
                 else if (collectible is Block solidBlock) solidBlock.SideSolid = Enumerable.Repeat(true, 6).ToArray();
@@ -89,6 +91,7 @@ namespace Stubs
                     Directory.Exists(Path.Combine(domainDir, folder)) ? Directory.GetFiles(Path.Combine(domainDir, folder), "*.json").OrderBy(f => f) : new string[0];
                 foreach (string file in Files("itemtypes")) LoadType(domain, file, false);
                 foreach (string file in Files("blocktypes")) LoadType(domain, file, true);
+                foreach (string file in Files("entities")) LoadEntityType(domain, file);
                 foreach (string file in Side == EnumAppSide.Server ? Files(Path.Combine("recipes", "grid")) : new string[0])
                 {
                     JToken json = JToken.Parse(File.ReadAllText(file));

@@ -341,7 +341,7 @@ namespace shipwright
                 };
             }
 
-            var dataPath = api.GetOrCreateDataPath("Shipwright");
+            var dataPath = api.GetOrCreateDataPath(Path.Combine("ModData", "Shipwright"));
             Directory.CreateDirectory(dataPath);
 
             // Names have one-second resolution. Two dumps on the same side in the same second
