@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using Stubs;
 using Vintagestory.API.Client;
@@ -122,15 +123,57 @@ namespace Example
                     break;
                 case "show":
                 {
-                    var inventory = game.Player(Arg(1)).Inventory;
+                    GameSide client = game.Clients[game.Player(Arg(1)).PlayerName];
+                    PlayerInventoryManager inventory = client.OwnInventory;
                     for (int i = 0; i < inventory.Hotbar.Length; i++)
                     {
-                        if (!inventory.Hotbar[i].Empty || i == inventory.ActiveHotbarSlotNumber)
-                            output.WriteLine($"{(i == inventory.ActiveHotbarSlotNumber ? "*" : " ")}{i}: {inventory.Hotbar[i].Itemstack?.ToString() ?? "empty"}");
+                        ItemSlot slot = inventory.Hotbar[i];
+                        if (slot.Empty && i != inventory.ActiveHotbarSlotNumber) continue;
+                        var info = new StringBuilder();
+                        slot.Itemstack?.Collectible.GetHeldItemInfo(slot, info, client, false);
+                        output.WriteLine($"{(i == inventory.ActiveHotbarSlotNumber ? "*" : " ")}{i}: {slot.Itemstack?.ToString() ?? "empty"}"
+                            + (slot.Empty ? "" : $" \"{slot.Itemstack.Collectible.GetHeldItemName(slot.Itemstack)}\"")
+                            + string.Concat(info.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => " | " + l.TrimEnd())));
                     }
                     break;
                 }
-                case "use" when words.Length < 3 || !Arg(2).Contains(','):
+                case "craft":
+                    output.WriteLine(game.Craft(game.Player(Arg(1)), Arg(2)));
+                    break;
+                case "merge":
+                    output.WriteLine(game.Merge(game.Player(Arg(1)), int.Parse(Arg(2)), int.Parse(Arg(3))));
+                    break;
+                case "heat":
+                {
+                    ItemSlot slot = game.Player(Arg(1)).Inventory.ActiveHotbarSlot;
+                    slot.Itemstack.Collectible.SetTemperature(game.Server, slot.Itemstack, float.Parse(Arg(2), CultureInfo.InvariantCulture));
+                    break;
+                }
+                case "drop":
+                    game.Drop(game.Player(Arg(1)), words.Length > 2 ? int.Parse(Arg(2)) : 1);
+                    break;
+                case "creative":
+                    foreach (CreativeTabAndStackList list in game.Server.GetCollectible(new AssetLocation(Arg(1))).CreativeInventoryStacks)
+                        foreach (JsonItemStack stack in list.Stacks)
+                            output.WriteLine($"{string.Join(",", list.Tabs)}: {stack.ResolvedItemstack}");
+                    break;
+                case "gui":
+                {
+                    GuiDialog dialog = game.Clients[game.Player(Arg(1)).PlayerName].Dialogs.LastOrDefault() ?? throw new ArgumentException($"{Arg(1)} has no dialog open");
+                    if (words.Length == 2)
+                    {
+                        output.WriteLine($"dialog {dialog.SingleComposer.DialogName}");
+                        foreach (var (key, element) in dialog.SingleComposer.Elements)
+                            output.WriteLine($"  {key}: {element.Value}" + (element.Choices == null ? "" : $" (of {string.Join(", ", element.Choices)})"));
+                    }
+                    else if (words.Length == 3) dialog.SingleComposer[Arg(2)].Click();
+                    else dialog.SingleComposer[Arg(2)].Set(Rest(3));
+                    break;
+                }
+                case "use" when words.Length == 2:
+                    game.Use(game.Player(Arg(1)), (BlockSelection)null);
+                    break;
+                case "use" when !Arg(2).Contains(','):
                     game.Use(game.Player(Arg(1)), long.Parse(Arg(2)), words.Length > 3 ? Arg(3) : null);
                     break;
                 case "use":

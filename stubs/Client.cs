@@ -15,6 +15,20 @@ namespace Vintagestory.API.Client
         A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, LastKey
     }
 
+    public enum EnumMouseButton { Left, Middle, Right }
+
+    public class WorldInteraction
+    {
+        public EnumMouseButton MouseButton;
+        public string ActionLangCode;
+        public Func<WorldInteraction, BlockSelection, EntitySelection, bool> ShouldApply;
+    }
+
+    public static class GuiStyle
+    {
+        public const string ErrorTextColorHex = "#ff8080";
+    }
+
     public class KeyCombination
     {
         public int KeyCode;
@@ -68,5 +82,9 @@ namespace Vintagestory.API.Client
         IClientNetworkAPI Network { get; }
         IInputAPI Input { get; }
         ITextureAtlasAPI EntityTextureAtlas { get; }
+        ITextureAtlasAPI ItemTextureAtlas { get; }
+        ITesselatorAPI Tesselator { get; }
+        IRenderAPI Render { get; }
+        void ShowChatMessage(string message);
     }
 }

@@ -79,10 +79,16 @@ namespace Vintagestory.API.Common
         void StoreModConfig<T>(T jsonSerializeableData, string filename);
         void RegisterItemClass(string className, Type itemType);
         void RegisterBlockClass(string blockClassName, Type blockType);
+        IModLoader ModLoader { get; }
         void RegisterEntity(string className, Type entity);
         void RegisterEntityBehaviorClass(string className, Type entityBehavior);
         void RegisterCollectibleBehaviorClass(string className, Type collectibleBehavior);
         void RegisterMountable(string className, Vintagestory.GameContent.GetMountableDelegate mountableInstancer);
+    }
+
+    public interface IModLoader
+    {
+        T GetModSystem<T>() where T : ModSystem;
     }
 
     public interface IBlockAccessor
@@ -138,6 +144,7 @@ namespace Vintagestory.API.Common
     public class EntityAgent : Entity
     {
         public EntityControls Controls = new EntityControls();
+        public virtual ItemSlot ActiveHandItemSlot => null;
     }
 
     public enum EnumHandling { PassThrough, Handled, PreventDefault, PreventSubsequent }
@@ -173,6 +180,7 @@ namespace Vintagestory.API.Common
     {
         public IPlayer Player { get; internal set; }
         public string PlayerUID => Player?.PlayerUID;
+        public override ItemSlot ActiveHandItemSlot => Player?.InventoryManager.ActiveHotbarSlot;
     }
 
     public class BlockSelection

@@ -15,7 +15,11 @@ namespace Vintagestory.API.Config
 
     public static class Lang
     {
-        static readonly Dictionary<string, string> entries = new Dictionary<string, string> { ["game:langcode"] = "en" };
+        static readonly Dictionary<string, string> entries = new Dictionary<string, string>
+        {
+            ["game:langcode"] = "en", ["game:material-copper"] = "copper", ["game:material-bronze"] = "bronze",
+            ["game:item-stick"] = "Stick", ["game:item-ingot-copper"] = "Copper ingot", ["game:block-torch-basic-lit-up"] = "Torch"
+        };
 
         /// <summary>Loads one lang file; a key without a domain gets the file's domain.</summary>
         public static void Load(string domain, string jsonFile)

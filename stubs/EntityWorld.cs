@@ -17,8 +17,9 @@ namespace Stubs
     {
         public readonly List<EntityProperties> EntityTypes = new List<EntityProperties>();
         public readonly Dictionary<string, GetMountableDelegate> Mountables = new Dictionary<string, GetMountableDelegate>();
-        public EntityAtlas Atlas;
+        public TextureAtlas Atlas, ItemAtlas, DisplayAtlas;
         public ITextureAtlasAPI EntityTextureAtlas => Atlas;
+        public ITextureAtlasAPI ItemTextureAtlas => ItemAtlas;
         public IClassRegistryAPI ClassRegistry => this;
 
         public void RegisterEntity(string className, Type entity) => classes["entity:" + className] = entity;
@@ -88,13 +89,14 @@ namespace Stubs
             Print($"sound {location} at {atEntity.Name}");
     }
 
-    /// <summary>A client's entity texture atlas: an id for each texture inserted. The game's own textures
+    /// <summary>A client's texture atlas: an id for each texture inserted. The game's own textures
     /// (domain game) count as present; a part's must be a file under its assets/DOMAIN/textures/.</summary>
-    public class EntityAtlas : ITextureAtlasAPI
+    public class TextureAtlas : ITextureAtlasAPI
     {
         readonly GameSide side;
+        public readonly string Name;
         readonly List<AssetLocation> inserted = new List<AssetLocation>();
-        public EntityAtlas(GameSide side) { this.side = side; }
+        public TextureAtlas(GameSide side, string name) { this.side = side; Name = name; }
 
         public bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos, float alphaTest = 0)
         {
@@ -105,13 +107,15 @@ namespace Stubs
                     throw new FileNotFoundException($"No asset folder holds the texture {path}");
                 inserted.Add(path);
                 textureSubId = inserted.Count;
-                side.Print($"entity atlas: {path} inserted as {textureSubId}");
+                side.Print($"{Name} atlas: {path} inserted as {textureSubId}");
             }
             texPos = new TextureAtlasPosition { atlasTextureId = 1 };
             return true;
         }
 
+        public string NameOf(int textureSubId) => textureSubId > 0 ? inserted[textureSubId - 1].ToString() : "none";
+
         public string NameOf(CompositeTexture texture) =>
-            texture.Baked != null && texture.Baked.TextureSubId > 0 ? inserted[texture.Baked.TextureSubId - 1].ToString() : texture.Base?.ToString();
+            texture.Baked != null && texture.Baked.TextureSubId > 0 ? NameOf(texture.Baked.TextureSubId) : texture.Base?.ToString();
     }
 }

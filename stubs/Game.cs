@@ -121,14 +121,14 @@ namespace Stubs
             else foreach (ServerPlayer player in Players) player.SendMessage(GlobalConstants.GeneralChatGroup, $"{from.PlayerName}: {text}", EnumChatType.OthersMessage);
         }
 
-        /// <summary>Right-click with the held item on a block face: the block's own interaction first, else
-        /// the held item's, on the player's client and then on the server.</summary>
+        /// <summary>Right-click with the held item on a block face (or the air, without one): the block's own
+        /// interaction first, else the held item's, on the player's client and then on the server.</summary>
         public void Use(ServerPlayer player, BlockSelection blockSel)
         {
             GameSide client = Clients[player.PlayerName];
             foreach ((GameSide side, IPlayer byPlayer) in new (GameSide, IPlayer)[] { (client, client.Player), (Server, player) })
             {
-                if (side.GetBlock(blockSel.Position).OnBlockInteractStart(side, byPlayer, blockSel)) continue;
+                if (blockSel != null && side.GetBlock(blockSel.Position).OnBlockInteractStart(side, byPlayer, blockSel)) continue;
                 ItemSlot slot = byPlayer.InventoryManager.ActiveHotbarSlot;
                 var handling = EnumHandHandling.NotHandled;
                 slot.Itemstack?.Collectible.OnHeldInteractStart(slot, byPlayer.Entity, blockSel, null, true, ref handling);
@@ -168,6 +168,67 @@ namespace Stubs
             ItemStack taken = attachable.TryDetach(index, player.Entity);
             if (taken != null && !player.Inventory.TryGiveItemstack(taken)) Server.SpawnItemEntity(taken, Server.Entities[entityId].Pos.XYZ);
             return taken != null ? "detached" : "not detached";
+        }
+
+        /// <summary>Crafts a grid recipe from the player's hotbar: each ingredient of the pattern from its own slot,
+        /// asking the slot's collectible; the output's collectible is told before the inputs are used up.</summary>
+        public string Craft(ServerPlayer player, string recipeName)
+        {
+            GridRecipe recipe = Server.GridRecipes.FirstOrDefault(r => r.Name.ToString() == recipeName || r.Name.Path == recipeName) ?? throw new ArgumentException($"no recipe {recipeName}");
+            var used = new List<(ItemSlot Slot, string Key, CraftingRecipeIngredient Ingredient)>();
+            string outputCode = recipe.Output.Code.ToString();
+            foreach (string key in recipe.IngredientPattern.Select(c => c.ToString()).Where(recipe.Ingredients.ContainsKey))
+            {
+                CraftingRecipeIngredient ingredient = recipe.Ingredients[key];
+                string wildcard = null;
+                ItemSlot slot = player.Inventory.Hotbar.FirstOrDefault(s => !s.Empty && !used.Any(u => u.Slot == s)
+                    && ingredient.Matches(s.Itemstack, out wildcard) && s.Itemstack.Collectible.MatchesForCrafting(s.Itemstack, recipe, ingredient));
+                if (slot == null) return $"{player.PlayerName} has nothing that {recipe.Name} takes as {ingredient.Code}";
+                if (ingredient.Name != null) outputCode = outputCode.Replace("{" + ingredient.Name + "}", wildcard);
+                used.Add((slot, key, ingredient));
+            }
+            var output = new ItemSlot { Itemstack = new ItemStack(Server.GetCollectible(new AssetLocation(outputCode)), recipe.Output.Quantity) };
+            if (recipe.CopyAttributesFrom != null) output.Itemstack.Attributes = used.First(u => u.Key == recipe.CopyAttributesFrom).Slot.Itemstack.Attributes.Clone();
+            output.Itemstack.Collectible.OnCreatedByCrafting(used.Select(u => u.Slot).ToArray(), output, recipe);
+            foreach ((ItemSlot slot, _, CraftingRecipeIngredient ingredient) in used)
+            {
+                if (!ingredient.IsTool) slot.TakeOut(ingredient.Quantity);
+                else if (slot.Itemstack.Collectible.GetMaxDurability(slot.Itemstack) > 0)
+                    slot.Itemstack.Collectible.SetDurability(slot.Itemstack, slot.Itemstack.Collectible.GetRemainingDurability(slot.Itemstack) - 1);
+            }
+            string made = output.Itemstack.ToString();
+            if (!player.Inventory.TryGiveItemstack(output.Itemstack)) Server.SpawnItemEntity(output.Itemstack, player.Entity.Pos.XYZ);
+            return $"{player.PlayerName} crafts {made}";
+        }
+
+        /// <summary>Moves the stack in one hotbar slot onto another: into an empty slot whole, else as the sink's collectible merges it.</summary>
+        public string Merge(ServerPlayer player, int from, int to)
+        {
+            ItemSlot source = player.Inventory.Hotbar[from], sink = player.Inventory.Hotbar[to];
+            if (source.Empty) return "nothing to move";
+            if (sink.Empty)
+            {
+                sink.Itemstack = source.TakeOut(source.StackSize);
+                return "moved";
+            }
+            var op = new ItemStackMergeOperation(Server, source.StackSize) { SourceSlot = source, SinkSlot = sink };
+            sink.Itemstack.Collectible.TryMergeStacks(op);
+            return $"merged {op.MovedQuantity}";
+        }
+
+        /// <summary>The player drops from the held stack; each side's collectible hears of it, then the server lets it fall.</summary>
+        public void Drop(ServerPlayer player, int quantity)
+        {
+            GameSide client = Clients[player.PlayerName];
+            var handling = EnumHandling.PassThrough;
+            foreach ((GameSide side, IPlayer byPlayer) in new (GameSide, IPlayer)[] { (client, client.Player), (Server, player) })
+            {
+                ItemSlot held = byPlayer.InventoryManager.ActiveHotbarSlot;
+                handling = EnumHandling.PassThrough;
+                held.Itemstack?.Collectible.OnHeldDropped(side, byPlayer, held, quantity, ref handling);
+            }
+            ItemSlot slot = player.Inventory.ActiveHotbarSlot;
+            if (!slot.Empty && handling != EnumHandling.PreventDefault) Server.SpawnItemEntity(slot.TakeOut(quantity), player.Entity.Pos.XYZ);
         }
 
         /// <summary>The player breaks a block: it turns to air and its drops go to the player, or fall where it stood.</summary>

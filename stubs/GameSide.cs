@@ -16,11 +16,12 @@ using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
+using Vintagestory.GameContent;
 
 namespace Stubs
 {
     public partial class GameSide : ICoreServerAPI, ICoreClientAPI, IServerWorldAccessor, IClientWorldAccessor,
-        IServerEventAPI, IClientEventAPI, IServerNetworkAPI, IClientNetworkAPI, IInputAPI, ILogger, IChatCommandApi
+        IServerEventAPI, IClientEventAPI, IServerNetworkAPI, IClientNetworkAPI, IInputAPI, ILogger, IChatCommandApi, IModLoader, IPermissionManager, ITesselatorAPI, IRenderAPI
     {
         /// <summary>How far a client sees other players' entities.</summary>
         public const double TrackingRange = 128;
@@ -40,7 +41,10 @@ namespace Stubs
             Game = game;
             Side = side;
             Owner = owner;
-            if (owner != null) Atlas = new EntityAtlas(this);
+            if (owner == null) return;
+            Atlas = new TextureAtlas(this, "entity");
+            ItemAtlas = new TextureAtlas(this, "item");
+            DisplayAtlas = new TextureAtlas(this, "display");
         }
 
         public string Name => Owner == null ? "server" : "client " + Owner.PlayerName;
@@ -105,6 +109,35 @@ namespace Stubs
             Print($"{level}: {(args.Length > 0 ? string.Format(message, args) : message)}");
 
         public string GetOrCreateDataPath(string foldername) => Directory.CreateDirectory(Path.Combine(Game.DataPath, foldername)).FullName;
+
+        public IModLoader ModLoader => this;
+        public T GetModSystem<T>() where T : ModSystem => Systems.OfType<T>().FirstOrDefault();
+
+        public readonly List<string> Privileges = new List<string>();
+        public IPermissionManager Permissions => this;
+        public void RegisterPrivilege(string code, string shortDescription, bool adminAutoGrant = true) => Privileges.Add(code);
+
+        /// <summary>The client's open dialogs, the last opened last.</summary>
+        public readonly List<GuiDialog> Dialogs = new List<GuiDialog>();
+        public void ShowChatMessage(string message) => Game.Output($"[chat {Owner.PlayerName}] {message}");
+
+        // ---- meshing: the plain item mesh is a square card, front and back ----
+
+        public ITesselatorAPI Tesselator => this;
+        public IRenderAPI Render => this;
+        public ITexPositionSource GetTextureSource(Item item) => new AtlasTextureSource(ItemAtlas, item.Textures.ToDictionary(t => t.Key, t => t.Value.Base));
+        public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new MultiTextureMeshRef(data);
+
+        public void TesselateItem(Item item, out MeshData modeldata, ITexPositionSource texSource)
+        {
+            modeldata = new MeshData { TextureId = texSource[item.Textures.Keys.FirstOrDefault() ?? ""]?.atlasTextureId ?? 0 };
+            foreach (int[] corners in new[] { new[] { 0, 1, 2, 0, 2, 3 }, new[] { 0, 2, 1, 0, 3, 2 } })
+            {
+                int first = modeldata.VerticesCount;
+                foreach ((float x, float y) in new[] { (0f, 0f), (1f, 0f), (1f, 1f), (0f, 1f) }) modeldata.AddVertex(x, y, 0.5f, x, y);
+                foreach (int corner in corners) modeldata.AddIndex(first + corner);
+            }
+        }
 
         public readonly Dictionary<string, ChatCommand> Commands = new Dictionary<string, ChatCommand>();
         public IChatCommandApi ChatCommands => this;
@@ -180,6 +213,10 @@ namespace Stubs
                 timer.Handler(Math.Max(timer.Interval, Game.StepMs) / 1000f);
             }
             RepeatHeldKeys();
+            foreach ((ItemSlot slot, EntityAgent entity) in Owner == null
+                ? Game.Players.Select(p => (p.Inventory.ActiveHotbarSlot, (EntityAgent)p.Entity)).ToList()
+                : new List<(ItemSlot, EntityAgent)> { (OwnInventory.ActiveHotbarSlot, (EntityAgent)Entities[Owner.Entity.EntityId]) })
+                slot.Itemstack?.Collectible.OnHeldIdle(slot, entity);
         }
 
         // ---- network ----

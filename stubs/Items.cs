@@ -3,8 +3,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using Newtonsoft.Json.Linq;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 
@@ -50,6 +53,9 @@ namespace Vintagestory.API.Common
         public VariantDictionary Variant = new VariantDictionary();
         public JsonObject Attributes = new JsonObject(null);
         public CollectibleBehavior[] CollectibleBehaviors = new CollectibleBehavior[0];
+        public int Durability;
+        public CreativeTabAndStackList[] CreativeInventoryStacks = new CreativeTabAndStackList[0];
+        public Dictionary<string, CompositeTexture> Textures = new Dictionary<string, CompositeTexture>();
         protected ICoreAPI api;
         public abstract EnumItemClass ItemClass { get; }
 
@@ -63,7 +69,83 @@ namespace Vintagestory.API.Common
             foreach (CollectibleBehavior behavior in CollectibleBehaviors) behavior.OnLoaded(api);
         }
         public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling) { }
+        public virtual void OnHeldIdle(ItemSlot slot, EntityAgent byEntity) { }
+        public virtual void OnHeldDropped(IWorldAccessor world, IPlayer byPlayer, ItemSlot slot, int quantity, ref EnumHandling handling) { }
+        public virtual WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot) => new WorldInteraction[0];
+        public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo) { }
+
+        public virtual string GetHeldItemName(ItemStack itemStack) => Lang.Get($"{Code.Domain}:{(ItemClass == EnumItemClass.Item ? "item" : "block")}-{Code.Path}");
+
+        public virtual void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
+        {
+            ItemStack stack = inSlot.Itemstack;
+            if (GetMaxDurability(stack) > 0) dsc.AppendLine($"Durability: {GetRemainingDurability(stack)} / {GetMaxDurability(stack)}");
+            if (stack.Attributes.HasAttribute("temperature")) dsc.AppendLine($"Temperature: {stack.Attributes.GetFloat("temperature")}°C");
+        }
+
+        public virtual int GetMaxDurability(ItemStack itemstack) => Durability;
+        public virtual int GetRemainingDurability(ItemStack itemstack) => itemstack.Attributes.GetInt("durability", GetMaxDurability(itemstack));
+        public virtual void SetDurability(ItemStack itemstack, int amount) => itemstack.Attributes.SetInt("durability", amount);
+        public virtual void SetTemperature(IWorldAccessor world, ItemStack itemstack, float temperature, bool delayCooldown = true) => itemstack.Attributes.SetFloat("temperature", temperature);
+
+        public virtual bool MatchesForCrafting(ItemStack inputStack, GridRecipe gridRecipe, CraftingRecipeIngredient ingredient) => true;
+        public virtual void OnCreatedByCrafting(ItemSlot[] allInputslots, ItemSlot outputSlot, GridRecipe byRecipe) { }
+
+        /// <summary>Moves what fits from the source onto the sink when both hold the same collectible with the same attributes, temperature aside.</summary>
+        public virtual void TryMergeStacks(ItemStackMergeOperation op)
+        {
+            ItemStack source = op.SourceSlot.Itemstack, sink = op.SinkSlot.Itemstack;
+            if (source.Collectible != sink.Collectible || Unheated(source) != Unheated(sink)) return;
+            op.MovedQuantity = Math.Min(Math.Min(op.MovableQuantity, source.StackSize), op.SinkSlot.MaxSlotStackSize - sink.StackSize);
+            sink.StackSize += op.MovedQuantity;
+            op.SourceSlot.TakeOut(op.MovedQuantity);
+        }
+
+        /// <summary>A stack's attributes but its temperature, which stacks may differ in and still merge.</summary>
+        static string Unheated(ItemStack stack)
+        {
+            ITreeAttribute attributes = stack.Attributes.Clone();
+            attributes.RemoveAttribute("temperature");
+            return attributes.ToString();
+        }
+
         public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
+    }
+
+    public class ItemStackMergeOperation
+    {
+        public IWorldAccessor World;
+        public ItemSlot SourceSlot, SinkSlot;
+        public int MovableQuantity, MovedQuantity;
+        public ItemStackMergeOperation(IWorldAccessor world, int requestedQuantity) { World = world; MovableQuantity = requestedQuantity; }
+    }
+
+    public class CreativeTabAndStackList
+    {
+        public string[] Tabs = new string[0];
+        public JsonItemStack[] Stacks = new JsonItemStack[0];
+    }
+
+    /// <summary>A stack as asset data gives it; Resolve finds its collectible.</summary>
+    public class JsonItemStack
+    {
+        public EnumItemClass Type;
+        public AssetLocation Code;
+        public int StackSize = 1;
+        public JsonObject Attributes;
+        public ItemStack ResolvedItemstack;
+
+        public bool Resolve(IWorldAccessor resolver, string sourceForErrorLogging, bool printWarningOnError = true)
+        {
+            CollectibleObject collectible = Type == EnumItemClass.Item ? resolver.GetItem(Code) : resolver.GetBlock(Code);
+            if (collectible == null)
+            {
+                if (printWarningOnError) resolver.Logger.Warning($"{sourceForErrorLogging}: no {Type} {Code}");
+                return false;
+            }
+            ResolvedItemstack = new ItemStack(collectible, StackSize) { Attributes = new TreeAttribute(Attributes?.Token as JObject ?? new JObject()) };
+            return true;
+        }
     }
 
     public class Item : CollectibleObject
@@ -107,6 +189,11 @@ namespace Vintagestory.API.Common
     public class ItemSlot
     {
         public ItemStack Itemstack;
+        public InventoryBase Inventory;
+
+        public ItemSlot() { }
+        public ItemSlot(InventoryBase inventory) { Inventory = inventory; }
+
         public bool Empty => Itemstack == null;
         public int StackSize => Itemstack?.StackSize ?? 0;
         public virtual int MaxSlotStackSize => Itemstack?.Collectible.MaxStackSize ?? 64;
@@ -128,6 +215,12 @@ namespace Vintagestory.API.Common
         }
 
         public virtual void MarkDirty() { }
+    }
+
+    /// <summary>A slot that stands alone, as crafting previews use.</summary>
+    public class DummySlot : ItemSlot
+    {
+        public DummySlot(ItemStack stack = null) { Itemstack = stack; }
     }
 
     /// <summary>A player's inventory: the hotbar, of which one slot is active.</summary>

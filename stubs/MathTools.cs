@@ -24,6 +24,7 @@ namespace Vintagestory.API.MathTools
 
     public static class GameMath
     {
+        public const float PIHALF = (float)Math.PI / 2;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     }
 

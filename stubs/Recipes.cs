@@ -11,6 +11,18 @@ namespace Vintagestory.API.Common
         public EnumItemClass Type;
         [JsonConverter(typeof(AssetLocationConverter))] public AssetLocation Code;
         public int Quantity = 1;
+        /// <summary>For a code that ends in *: the name under which the output code takes what the * matched.</summary>
+        public string Name;
+        public bool IsTool;
+
+        /// <summary>Whether a stack is this ingredient; for a wildcard code, what the * matched.</summary>
+        public bool Matches(ItemStack stack, out string wildcard)
+        {
+            AssetLocation code = stack.Collectible.Code;
+            string prefix = Code.Path.TrimEnd('*');
+            wildcard = Code.Path.EndsWith("*") && code.Path.StartsWith(prefix) ? code.Path.Substring(prefix.Length) : null;
+            return stack.Class == Type && code.Domain == Code.Domain && (wildcard != null || code.Path == Code.Path) && stack.StackSize >= Quantity;
+        }
     }
 
     public class GridRecipe
@@ -19,7 +31,9 @@ namespace Vintagestory.API.Common
         public Dictionary<string, CraftingRecipeIngredient> Ingredients;
         public int Width, Height;
         public CraftingRecipeIngredient Output;
+        public string CopyAttributesFrom;
         [JsonIgnore] public AssetLocation Name;
+        [JsonIgnore] public Datastructures.JsonObject Attributes;
     }
 
     class AssetLocationConverter : JsonConverter<AssetLocation>

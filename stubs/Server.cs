@@ -36,5 +36,11 @@ namespace Vintagestory.API.Server
         new IServerEventAPI Event { get; }
         IServerNetworkAPI Network { get; }
         IChatCommandApi ChatCommands { get; }
+        IPermissionManager Permissions { get; }
+    }
+
+    public interface IPermissionManager
+    {
+        void RegisterPrivilege(string code, string shortDescription, bool adminAutoGrant = true);
     }
 }

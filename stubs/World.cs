@@ -27,7 +27,7 @@ namespace Stubs
         {
             foreach (string code in new[] { "air", "rock-granite", "planks-oak", "planks-birch", "torch-basic-lit-up" })
                 Add(new Block { Code = new AssetLocation(code), SideSolid = Enumerable.Repeat(code.StartsWith("rock") || code.StartsWith("planks"), 6).ToArray() });
-            foreach (string code in new[] { "stick", "clay-blue" }) Add(new Item { Code = new AssetLocation(code) });
+            foreach (string code in new[] { "stick", "clay-blue", "ingot-copper" }) Add(new Item { Code = new AssetLocation(code) });
             RegisterEntityBehaviorClass("attachable", typeof(Vintagestory.GameContent.EntityBehaviorAttachable));
         }
 
@@ -73,6 +73,9 @@ namespace Stubs
                 collectible.MaxStackSize = (int?)Prop(json, "maxStackSize") ?? 64;
                 collectible.Attributes = new JsonObject(Prop(json, "attributes"));
                 collectible.CollectibleBehaviors = MakeBehaviors(collectible, Prop(json, "behaviors"));
+                collectible.Durability = (int?)Prop(json, "durability") ?? 0;
+                foreach (var texture in (JObject)Prop(json, "textures") ?? new JObject())
+                    collectible.Textures[texture.Key] = texture.Value.ToObject<CompositeTexture>();
                 if (collectible is Block block && Prop(json, "sideSolid") is JObject solid)
                     block.SideSolid = BlockFacing.ALLFACES.Select(f => (bool?)Prop(solid, f.Code) ?? (bool?)Prop(solid, "all") ?? true).ToArray();
                 else if (collectible is Block solidBlock) solidBlock.SideSolid = Enumerable.Repeat(true, 6).ToArray();
@@ -98,7 +101,8 @@ namespace Stubs
                     foreach (JToken recipe in json is JArray array ? array : new JArray(json))
                     {
                         var gridRecipe = recipe.ToObject<GridRecipe>();
-                        gridRecipe.Name = new AssetLocation(domain, "recipes/grid/" + Path.GetFileName(file));
+                        gridRecipe.Name = new AssetLocation(domain, (string)recipe["name"] ?? "recipes/grid/" + Path.GetFileName(file));
+                        gridRecipe.Attributes = recipe["attributes"] == null ? null : new JsonObject(recipe["attributes"]);
                         GridRecipes.Add(gridRecipe);
                     }
                 }
