@@ -137,6 +137,36 @@ namespace Example
                     }
                     break;
                 }
+                case "render":
+                {
+                    GameSide client = game.Clients[game.Player(Arg(1)).PlayerName];
+                    ItemStack stack = client.OwnInventory.ActiveHotbarSlot.Itemstack ?? throw new ArgumentException($"{Arg(1)} holds nothing");
+                    bool display = words.Length > 2 && Arg(2) == "display";
+                    MeshData mesh;
+                    string how;
+                    if (display)
+                    {
+                        var source = stack.Collectible as Vintagestory.GameContent.IContainedMeshSource ?? throw new ArgumentException($"{stack.Collectible.Code} has no display mesh");
+                        mesh = source.GenMesh(stack, client.DisplayAtlas, new BlockPos(0, 0, 0));
+                        how = "display copy";
+                    }
+                    else
+                    {
+                        client.TesselateItem((Item)stack.Collectible, out MeshData plain, client.GetTextureSource((Item)stack.Collectible));
+                        var info = new ItemRenderInfo { ModelRef = new MultiTextureMeshRef(plain) };
+                        MultiTextureMeshRef before = info.ModelRef;
+                        int uploads = client.Uploads;
+                        stack.Collectible.OnBeforeRender(client, stack, EnumItemRenderTarget.HandFp, ref info);
+                        mesh = info.ModelRef.Mesh;
+                        how = info.ModelRef == before ? "item mesh" : client.Uploads > uploads ? "new upload" : "cached upload";
+                    }
+                    var xs = Enumerable.Range(0, mesh.VerticesCount).Select(i => mesh.xyz[i * 3]).DefaultIfEmpty().ToList();
+                    var ys = Enumerable.Range(0, mesh.VerticesCount).Select(i => mesh.xyz[i * 3 + 1]).DefaultIfEmpty().ToList();
+                    var modes = mesh.Flags.Take(mesh.VerticesCount).Select(f => (EnumReflectiveMode)((f & MeshData.ReflectiveMask) >> MeshData.ReflectiveBitPos)).Distinct();
+                    output.WriteLine(FormattableString.Invariant($"{(display ? "display" : "hand")}: {mesh.VerticesCount} vertices, {how}, {xs.Max() - xs.Min():0.###} x {ys.Max() - ys.Min():0.###}, ")
+                        + $"reflective {string.Join("+", modes)}, texture {(display ? client.DisplayAtlas : client.ItemAtlas).NameOf(mesh.TextureId)}");
+                    break;
+                }
                 case "craft":
                     output.WriteLine(game.Craft(game.Player(Arg(1)), Arg(2)));
                     break;

@@ -89,8 +89,14 @@ namespace Stubs
             Print($"sound {location} at {atEntity.Name}");
     }
 
+    /// <summary>The atlas that display containers draw their contents from.</summary>
+    public class BlockTextureAtlas : TextureAtlas
+    {
+        public BlockTextureAtlas(GameSide side) : base(side, "display") { }
+    }
+
     /// <summary>A client's texture atlas: an id for each texture inserted. The game's own textures
-    /// (domain game) count as present; a part's must be a file under its assets/DOMAIN/textures/.</summary>
+    /// (domain game) count as present; a part's must be a PNG under its assets/DOMAIN/textures/.</summary>
     public class TextureAtlas : ITextureAtlasAPI
     {
         readonly GameSide side;
@@ -103,7 +109,8 @@ namespace Stubs
             textureSubId = inserted.IndexOf(path) + 1;
             if (textureSubId == 0)
             {
-                if (path.Domain != "game" && !side.Game.Parts.Any(p => File.Exists(Path.Combine(p.Folder, "assets", path.Domain, "textures", path.Path))))
+                string file = path.Path.EndsWith(".png") ? path.Path : path.Path + ".png";
+                if (path.Domain != "game" && !side.Game.Parts.Any(p => File.Exists(Path.Combine(p.Folder, "assets", path.Domain, "textures", file))))
                     throw new FileNotFoundException($"No asset folder holds the texture {path}");
                 inserted.Add(path);
                 textureSubId = inserted.Count;

@@ -44,7 +44,7 @@ namespace Stubs
             if (owner == null) return;
             Atlas = new TextureAtlas(this, "entity");
             ItemAtlas = new TextureAtlas(this, "item");
-            DisplayAtlas = new TextureAtlas(this, "display");
+            DisplayAtlas = new BlockTextureAtlas(this);
         }
 
         public string Name => Owner == null ? "server" : "client " + Owner.PlayerName;
@@ -126,7 +126,13 @@ namespace Stubs
         public ITesselatorAPI Tesselator => this;
         public IRenderAPI Render => this;
         public ITexPositionSource GetTextureSource(Item item) => new AtlasTextureSource(ItemAtlas, item.Textures.ToDictionary(t => t.Key, t => t.Value.Base));
-        public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new MultiTextureMeshRef(data);
+        public int Uploads;
+
+        public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data)
+        {
+            Uploads++;
+            return new MultiTextureMeshRef(data);
+        }
 
         public void TesselateItem(Item item, out MeshData modeldata, ITexPositionSource texSource)
         {
