@@ -156,12 +156,7 @@ namespace Coinage
             shape.CreatedBy = fromPlayer.PlayerName;
             shape.Id = _database.InsertShape(shape);
             _shapes[shape.Id] = shape;
-            ItemSlot slot = fromPlayer.InventoryManager.ActiveHotbarSlot;
-            if (slot.Itemstack?.Collectible is ItemPunch && slot.Itemstack.GetCoinShapeId() == null)
-            {
-                slot.Itemstack.Attributes.SetLong("coinShape", shape.Id);
-                slot.MarkDirty();
-            }
+            WriteOntoBlank<ItemPunch>(fromPlayer, "coinShape", shape.Id);
             _serverChannel.SendPacket(shape, fromPlayer);
         }
 
@@ -172,13 +167,16 @@ namespace Coinage
             design.CreatedBy = fromPlayer.PlayerName;
             design.Id = _database.InsertDesign(design);
             _designs[design.Id] = design;
-            ItemSlot slot = fromPlayer.InventoryManager.ActiveHotbarSlot;
-            if (slot.Itemstack?.Collectible is ItemTrussell && slot.Itemstack.GetCoinDesignId() == null)
-            {
-                slot.Itemstack.Attributes.SetLong("coinDesign", design.Id);
-                slot.MarkDirty();
-            }
+            WriteOntoBlank<ItemTrussell>(fromPlayer, "coinDesign", design.Id);
             _serverChannel.SendPacket(design, fromPlayer);
+        }
+
+        private static void WriteOntoBlank<TItem>(IServerPlayer player, string attribute, long id)
+        {
+            ItemSlot slot = player.InventoryManager.ActiveHotbarSlot;
+            if (slot.Itemstack?.Collectible is not TItem || slot.Itemstack.Attributes.HasAttribute(attribute)) return;
+            slot.Itemstack.Attributes.SetLong(attribute, id);
+            slot.MarkDirty();
         }
 
         public override void Dispose() => _database?.Dispose();
