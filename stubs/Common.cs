@@ -36,14 +36,12 @@ namespace Vintagestory.API.Common
         void Error(string message, params object[] args) => Log("error", message, args);
         void Debug(string message, params object[] args) => Log("debug", message, args);
         void Event(string message, params object[] args) => Log("event", message, args);
-        void VerboseDebug(string message, params object[] args) => Log("verbosedebug", message, args);
     }
 
     public class Mod
     {
         public ModInfo Info { get; internal set; }
         public ILogger Logger { get; internal set; }
-        public string SourcePath { get; internal set; }
     }
 
     public abstract class ModSystem
@@ -63,9 +61,7 @@ namespace Vintagestory.API.Common
     public interface IEventAPI
     {
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
-        void UnregisterGameTickListener(long listenerId);
         long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
-        void UnregisterCallback(long listenerId);
     }
 
     public interface ICoreAPI
@@ -206,7 +202,6 @@ namespace Vintagestory.API.Common
         public float Weight = 1;
         public float EaseInSpeed = 10;
         public float EaseOutSpeed = 10;
-        public float AnimationSpeed = 1;
         public EnumAnimationBlendMode BlendMode;
         public Dictionary<string, float> ElementWeight = new Dictionary<string, float>();
         public Dictionary<string, EnumAnimationBlendMode> ElementBlendMode = new Dictionary<string, EnumAnimationBlendMode>();

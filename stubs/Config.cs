@@ -37,7 +37,5 @@ namespace Vintagestory.API.Config
             try { return args.Length == 0 ? value : string.Format(value, args); }
             catch (FormatException) { return value; }
         }
-
-        public static bool HasTranslation(string key) { lock (entries) return entries.ContainsKey(key.Contains(':') ? key : "game:" + key); }
     }
 }

@@ -73,7 +73,6 @@ namespace Vintagestory.API.Datastructures
         public int AsInt(int defaultValue = 0) => Exists ? (int)Token : defaultValue;
         public float AsFloat(float defaultValue = 0) => Exists ? (float)Token : defaultValue;
         public string AsString(string defaultValue = null) => Exists ? (string)Token : defaultValue;
-        public bool AsBool(bool defaultValue = false) => Exists ? (bool)Token : defaultValue;
         public T[] AsArray<T>(T[] defaultValue = null) => Exists ? Token.ToObject<T[]>() : defaultValue;
     }
 }

@@ -77,7 +77,6 @@ namespace Vintagestory.API.Common.Entities
         public IWorldAccessor World => Api?.World;
         public EntityProperties Properties;
         public EntityPos Pos = new EntityPos();
-        public EntityPos SidedPos => Pos;
         public Vec3d LocalEyePos = new Vec3d(0, 1.7, 0);
         public IAnimationManager AnimManager;
         public SyncedTreeAttribute WatchedAttributes = new SyncedTreeAttribute();

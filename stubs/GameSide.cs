@@ -58,7 +58,7 @@ namespace Stubs
             foreach (Part part in Game.Parts)
             {
                 var info = JsonConvert.DeserializeObject<ModInfo>(File.ReadAllText(Path.Combine(part.Folder, "modinfo.json")));
-                var mod = new Mod { Info = info, Logger = new ModLogger(this, info.ModID), SourcePath = part.Folder };
+                var mod = new Mod { Info = info, Logger = new ModLogger(this, info.ModID) };
                 Assembly assembly = context.LoadFromAssemblyPath(Path.GetFullPath(part.AssemblyPath));
                 foreach (Type type in assembly.GetTypes().Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract))
                 {
@@ -205,8 +205,6 @@ namespace Stubs
             AddTimer(onGameTick, millisecondInterval, millisecondInterval + initialDelayOffsetMs, true);
 
         public long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay) => AddTimer(onDelayedCallback, millisecondDelay, millisecondDelay, false);
-        public void UnregisterGameTickListener(long listenerId) => timers.RemoveAll(t => t.Id == listenerId);
-        public void UnregisterCallback(long listenerId) => timers.RemoveAll(t => t.Id == listenerId);
 
         /// <summary>Runs what is due by now; a timer added while running waits for the next step.</summary>
         internal void RunTimers()

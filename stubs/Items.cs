@@ -150,7 +150,6 @@ namespace Vintagestory.API.Common
 
     public class Item : CollectibleObject
     {
-        public int ItemId => Id;
         public override EnumItemClass ItemClass => EnumItemClass.Item;
     }
 
@@ -181,7 +180,6 @@ namespace Vintagestory.API.Common
         public EnumItemClass Class => Collectible.ItemClass;
         public int Id => Collectible.Id;
         public Item Item => Collectible as Item;
-        public Block Block => Collectible as Block;
         public ItemStack Clone() => new ItemStack(Collectible, StackSize) { Attributes = Attributes.Clone() };
         public override string ToString() => $"{StackSize}x {Collectible?.Code}" + (Attributes.ToString() is var json && json != "{}" ? " " + json : "");
     }
