@@ -65,8 +65,8 @@ namespace Tests
             Assert.Equal(1, Play.Count(output, Received));
 
             output = Play.Run(Setup + "join carol\nat carol 2,0,0\ngive carol game:stick\n" + BothHold + BothRelease
-                + "look alice carol\nkey carol R down\nkey alice R down\ntick 300\n");
-            Assert.Contains("[chat alice] You gave an item a moment ago; wait before giving again.", output);
+                + "look alice carol\nkey carol R down\nkey alice R down\ntick 100\nkey alice R up\ntick 50\nkey alice R down\ntick 100\n");
+            Assert.Equal(2, Play.Count(output, "[chat alice] You gave an item a moment ago; wait before giving again."));
             Assert.DoesNotContain("traded a moment ago", output);
         }
 
@@ -97,7 +97,7 @@ namespace Tests
             Assert.Contains("\"AllowGiveWithoutReceiverHolding\": false", File.ReadAllText(file));
 
             File.WriteAllText(file, "{ \"AllowGiveWithoutReceiverHolding\": true }");
-            string output = Play.Run(Setup + "key alice R down\ntick 600\nshow bob\n", data);
+            string output = Play.Run(Setup + "key alice R down\ntick 6000\nshow bob\n", data);
             Assert.Contains("*0: 1x game:stick", output);
 
             File.WriteAllText(file, "{ \"ShowLogsInChat\": false }");

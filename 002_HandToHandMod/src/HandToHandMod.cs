@@ -435,9 +435,10 @@ namespace HandToHandMod
                     }
 
                     // A pair already served during the current hold is ignored while both still
-                    // hold the key; releasing the key on either side clears the pair through
+                    // hold the key (only the sender, with AllowGiveWithoutReceiverHolding on);
+                    // releasing the key on either side clears the pair through
                     // ClearCompletedTransfersForPlayer, so one press gives at most one transfer.
-                    if (completedTransferPairs.Contains(pairKey) && senderHoldingR && targetHoldingR)
+                    if (completedTransferPairs.Contains(pairKey) && senderHoldingR && (targetHoldingR || modConfig.AllowGiveWithoutReceiverHolding))
                     {
                         return;
                     }
@@ -553,8 +554,14 @@ namespace HandToHandMod
             bool gaveItems = targetPlayer.InventoryManager.TryGiveItemstack(giveStack, false);
             if (!gaveItems)
             {
-                if (fromInv.Empty) fromInv.Itemstack = giveStack;
-                else fromInv.Itemstack.StackSize += giveStack.StackSize;
+                if (fromInv.Empty)
+                {
+                    fromInv.Itemstack = giveStack;
+                }
+                else
+                {
+                    fromInv.Itemstack.StackSize += giveStack.StackSize;
+                }
                 fromInv.MarkDirty();
                 return false;
             }
@@ -601,7 +608,7 @@ namespace HandToHandMod
 
         private void ClearCompletedTransfersForPlayer(string playerUID)
         {
-            var toRemove = completedTransferPairs.Where(k => k.Item1 == playerUID || k.Item2 == playerUID).ToList();
+            var toRemove = completedTransferPairs.Concat(lastMessageForPair.Keys).Where(k => k.Item1 == playerUID || k.Item2 == playerUID).ToList();
             foreach (var pair in toRemove)
             {
                 completedTransferPairs.Remove(pair);
