@@ -141,7 +141,8 @@ namespace Example
                 {
                     GameSide client = game.Clients[game.Player(Arg(1)).PlayerName];
                     ItemStack stack = client.OwnInventory.ActiveHotbarSlot.Itemstack ?? throw new ArgumentException($"{Arg(1)} holds nothing");
-                    bool display = words.Length > 2 && Arg(2) == "display";
+                    if (words.Length > 2 && Arg(2) != "display") throw new ArgumentException($"render: {Arg(2)} is not display");
+                    bool display = words.Length > 2;
                     MeshData mesh;
                     string how;
                     if (display)

@@ -170,23 +170,16 @@ namespace Stubs
             return taken != null ? "detached" : "not detached";
         }
 
-        /// <summary>Crafts a grid recipe from the player's hotbar: each ingredient of the pattern from its own slot,
-        /// asking the slot's collectible; the output's collectible is told before the inputs are used up.</summary>
+        /// <summary>Crafts the first grid recipe of that name whose ingredients the player's hotbar holds: each ingredient
+        /// of the pattern from its own slot, asking the slot's collectible; the output's collectible is told before the inputs are used up.</summary>
         public string Craft(ServerPlayer player, string recipeName)
         {
-            GridRecipe recipe = Server.GridRecipes.FirstOrDefault(r => r.Name.ToString() == recipeName || r.Name.Path == recipeName) ?? throw new ArgumentException($"no recipe {recipeName}");
-            var used = new List<(ItemSlot Slot, string Key, CraftingRecipeIngredient Ingredient)>();
-            string outputCode = recipe.Output.Code.ToString();
-            foreach (string key in recipe.IngredientPattern.Select(c => c.ToString()).Where(recipe.Ingredients.ContainsKey))
-            {
-                CraftingRecipeIngredient ingredient = recipe.Ingredients[key];
-                string wildcard = null;
-                ItemSlot slot = player.Inventory.Hotbar.FirstOrDefault(s => !s.Empty && !used.Any(u => u.Slot == s)
-                    && ingredient.Matches(s.Itemstack, out wildcard) && s.Itemstack.Collectible.MatchesForCrafting(s.Itemstack, recipe, ingredient));
-                if (slot == null) return $"{player.PlayerName} has nothing that {recipe.Name} takes as {ingredient.Code}";
-                if (ingredient.Name != null) outputCode = outputCode.Replace("{" + ingredient.Name + "}", wildcard);
-                used.Add((slot, key, ingredient));
-            }
+            GridRecipe[] recipes = Server.GridRecipes.Where(r => r.Name.ToString() == recipeName || r.Name.Path == recipeName).ToArray();
+            if (recipes.Length == 0) throw new ArgumentException($"no recipe {recipeName}");
+            string outputCode = null, missing = null;
+            List<(ItemSlot Slot, string Key, CraftingRecipeIngredient Ingredient)> used = null;
+            GridRecipe recipe = recipes.FirstOrDefault(r => (used = FindIngredients(player, r, out outputCode, out missing)) != null);
+            if (recipe == null) return missing;
             var output = new ItemSlot { Itemstack = new ItemStack(Server.GetCollectible(new AssetLocation(outputCode)), recipe.Output.Quantity) };
             if (recipe.CopyAttributesFrom != null) output.Itemstack.Attributes = used.First(u => u.Key == recipe.CopyAttributesFrom).Slot.Itemstack.Attributes.Clone();
             output.Itemstack.Collectible.OnCreatedByCrafting(used.Select(u => u.Slot).ToArray(), output, recipe);
@@ -199,6 +192,28 @@ namespace Stubs
             string made = output.Itemstack.ToString();
             if (!player.Inventory.TryGiveItemstack(output.Itemstack)) Server.SpawnItemEntity(output.Itemstack, player.Entity.Pos.XYZ);
             return $"{player.PlayerName} crafts {made}";
+        }
+
+        private static List<(ItemSlot Slot, string Key, CraftingRecipeIngredient Ingredient)> FindIngredients(ServerPlayer player, GridRecipe recipe, out string outputCode, out string missing)
+        {
+            var used = new List<(ItemSlot Slot, string Key, CraftingRecipeIngredient Ingredient)>();
+            outputCode = recipe.Output.Code.ToString();
+            missing = null;
+            foreach (string key in recipe.IngredientPattern.Select(c => c.ToString()).Where(recipe.Ingredients.ContainsKey))
+            {
+                CraftingRecipeIngredient ingredient = recipe.Ingredients[key];
+                string wildcard = null;
+                ItemSlot slot = player.Inventory.Hotbar.FirstOrDefault(s => !s.Empty && !used.Any(u => u.Slot == s)
+                    && ingredient.Matches(s.Itemstack, out wildcard) && s.Itemstack.Collectible.MatchesForCrafting(s.Itemstack, recipe, ingredient));
+                if (slot == null)
+                {
+                    missing = $"{player.PlayerName} has nothing that {recipe.Name} takes as {ingredient.Code}";
+                    return null;
+                }
+                if (ingredient.Name != null) outputCode = outputCode.Replace("{" + ingredient.Name + "}", wildcard);
+                used.Add((slot, key, ingredient));
+            }
+            return used;
         }
 
         /// <summary>Moves the stack in one hotbar slot onto another: into an empty slot whole, else as the sink's collectible merges it.</summary>

@@ -17,8 +17,8 @@ namespace Vintagestory.API.Client
         public virtual void Set(string value)
         {
             if (OnSet == null || Choices != null && !Choices.Contains(value)) throw new ArgumentException($"cannot set this element to {value}");
-            Value = value;
             OnSet(value);
+            Value = value;
         }
 
         public virtual void Click()

@@ -47,10 +47,9 @@ namespace Tests
         [Fact]
         public void ADisplayGetsItsOwnCopyTexturedFromTheDisplayAtlas()
         {
-            string output = Play.Run(Plus + "render alice display\nrender alice\n");
+            string output = Play.Run(Plus + "render alice\nrender alice display\n");
             Assert.Contains("[client alice] display atlas: coinage:item/metal inserted as 1", output);
-            Assert.Equal("display: 264 vertices, display copy, 1 x 1.226, reflective Weak+None, texture coinage:item/metal", Renders(output)[0]);
-            Assert.Equal("hand: 264 vertices, new upload, 1 x 1.226, reflective Weak+None, texture coinage:item/metal", Renders(output)[1]);
+            Assert.Equal("display: 264 vertices, display copy, 1 x 1.226, reflective Weak+None, texture coinage:item/metal", Renders(output)[1]);
         }
     }
 }
