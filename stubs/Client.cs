@@ -7,15 +7,11 @@ namespace Vintagestory.API.Client
 {
     public delegate void NetworkServerMessageHandler<T>(T packet);
 
-    public enum HotkeyType { GUIOrOtherControls, MovementControls, CharacterControls, InventoryHotkeys, CreativeTool, DevTool }
+    public enum HotkeyType { GUIOrOtherControls, CharacterControls }
 
-    public enum GlKeys
-    {
-        Unknown, ShiftLeft, ShiftRight, ControlLeft, ControlRight, AltLeft, AltRight, Escape, Enter, Space, Tab,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, LastKey
-    }
+    public enum GlKeys { ShiftLeft, ControlLeft, AltLeft, R, LastKey }
 
-    public enum EnumMouseButton { Left, Middle, Right }
+    public enum EnumMouseButton { Right }
 
     public class WorldInteraction
     {
@@ -29,11 +25,7 @@ namespace Vintagestory.API.Client
         public const string ErrorTextColorHex = "#ff8080";
     }
 
-    public class KeyCombination
-    {
-        public int KeyCode;
-        public bool Ctrl, Shift, Alt;
-    }
+    public class KeyCombination { }
 
     public interface IInputAPI
     {

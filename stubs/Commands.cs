@@ -14,7 +14,6 @@ namespace Vintagestory.API.Common.CommandAbbr
     public class TextCommandCallingArgs
     {
         public Caller Caller;
-        public string[] RawArgs;
     }
 }
 
@@ -49,16 +48,16 @@ namespace Vintagestory.API.Common
     /// <summary>A command or sub-command: what it needs, what handles it, and its sub-commands.</summary>
     public class ChatCommand : IChatCommand
     {
-        public string Name, Description, Privilege;
+        public string Privilege;
         public OnCommandDelegate Handler;
         public readonly ChatCommand Parent;
         public readonly Dictionary<string, ChatCommand> Subs = new Dictionary<string, ChatCommand>();
 
-        public ChatCommand(string name, ChatCommand parent) { Name = name; Parent = parent; }
+        public ChatCommand(ChatCommand parent) { Parent = parent; }
 
-        public IChatCommand WithDescription(string description) { Description = description; return this; }
+        public IChatCommand WithDescription(string description) => this;
         public IChatCommand RequiresPrivilege(string privilege) { Privilege = privilege; return this; }
-        public IChatCommand BeginSubCommand(string name) => Subs[name] = new ChatCommand(name, this);
+        public IChatCommand BeginSubCommand(string name) => Subs[name] = new ChatCommand(this);
         public IChatCommand EndSubCommand() => Parent;
         public IChatCommand HandleWith(OnCommandDelegate handler) { Handler = handler; return this; }
 
@@ -67,7 +66,7 @@ namespace Vintagestory.API.Common
         {
             if (Privilege != null && !player.HasPrivilege(Privilege)) return TextCommandResult.Error($"You don't have the privilege {Privilege}");
             if (at < words.Length && Subs.TryGetValue(words[at], out var sub)) return sub.Run(player, words, at + 1);
-            if (Handler != null) return Handler(new TextCommandCallingArgs { Caller = new Caller { Player = player }, RawArgs = words[at..] });
+            if (Handler != null) return Handler(new TextCommandCallingArgs { Caller = new Caller { Player = player } });
             return TextCommandResult.Error($"/{string.Join(' ', words[..at])}: choose one of {string.Join(", ", Subs.Keys)}");
         }
     }

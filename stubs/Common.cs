@@ -15,17 +15,14 @@ namespace Vintagestory.API
     /// <summary>What modinfo.json says of a part.</summary>
     public class ModInfo
     {
-        public string Type { get; set; }
         public string ModID { get; set; }
-        public string Name { get; set; }
-        public string Version { get; set; }
     }
 }
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumAppSide { Server = 1, Client = 2, Universal = 3 }
-    public enum EnumChatType { Notification, OwnMessage, OthersMessage, CommandSuccess, CommandError }
+    public enum EnumAppSide { Server = 1, Client = 2 }
+    public enum EnumChatType { Notification, OthersMessage, CommandSuccess, CommandError }
     public delegate bool ActionConsumable<T>(T t1);
 
     public interface ILogger
@@ -34,8 +31,6 @@ namespace Vintagestory.API.Common
         void Notification(string message, params object[] args) => Log("notification", message, args);
         void Warning(string message, params object[] args) => Log("warning", message, args);
         void Error(string message, params object[] args) => Log("error", message, args);
-        void Debug(string message, params object[] args) => Log("debug", message, args);
-        void Event(string message, params object[] args) => Log("event", message, args);
     }
 
     public class Mod
@@ -48,10 +43,8 @@ namespace Vintagestory.API.Common
     {
         public Mod Mod { get; internal set; }
         public virtual bool ShouldLoad(EnumAppSide forSide) => true;
-        public virtual double ExecuteOrder() => 0.1;
         public virtual void StartPre(ICoreAPI api) { }
         public virtual void Start(ICoreAPI api) { }
-        public virtual void AssetsLoaded(ICoreAPI api) { }
         public virtual void AssetsFinalize(ICoreAPI api) { }
         public virtual void StartServerSide(ICoreServerAPI api) { }
         public virtual void StartClientSide(ICoreClientAPI api) { }
@@ -97,7 +90,6 @@ namespace Vintagestory.API.Common
     public interface IWorldAccessor
     {
         EnumAppSide Side { get; }
-        ICoreAPI Api { get; }
         ILogger Logger { get; }
         IPlayer[] AllOnlinePlayers { get; }
         long ElapsedMilliseconds { get; }
@@ -121,7 +113,6 @@ namespace Vintagestory.API.Common
         string PlayerName { get; }
         EntityPlayer Entity { get; }
         IPlayerInventoryManager InventoryManager { get; }
-        string[] Privileges { get; }
         bool HasPrivilege(string privilegeCode);
     }
 
@@ -134,7 +125,7 @@ namespace Vintagestory.API.Common
 
     public class EntityControls
     {
-        public bool Sneak, CtrlKey, ShiftKey;
+        public bool Sneak, CtrlKey;
     }
 
     public class EntityAgent : Entity
@@ -143,8 +134,8 @@ namespace Vintagestory.API.Common
         public virtual ItemSlot ActiveHandItemSlot => null;
     }
 
-    public enum EnumHandling { PassThrough, Handled, PreventDefault, PreventSubsequent }
-    public enum EnumInteractMode { Attack, Interact }
+    public enum EnumHandling { PassThrough, PreventDefault, PreventSubsequent }
+    public enum EnumInteractMode { Interact }
     public class DamageSource { }
 
     public abstract class CollectibleBehavior
@@ -175,7 +166,6 @@ namespace Vintagestory.API.Common
     public class EntityPlayer : EntityAgent
     {
         public IPlayer Player { get; internal set; }
-        public string PlayerUID => Player?.PlayerUID;
         public override ItemSlot ActiveHandItemSlot => Player?.InventoryManager.ActiveHotbarSlot;
     }
 
@@ -190,7 +180,6 @@ namespace Vintagestory.API.Common
     {
         public Entity Entity;
         public Vec3d HitPosition;
-        public int SelectionBoxIndex;
     }
 
     public enum EnumAnimationBlendMode { Add, Average, AddAverage }
@@ -210,7 +199,6 @@ namespace Vintagestory.API.Common
 
     public interface IAnimationManager
     {
-        Dictionary<string, AnimationMetaData> ActiveAnimationsByAnimCode { get; }
         bool StartAnimation(AnimationMetaData animdata);
         bool StartAnimation(string configCode);
         void StopAnimation(string code);

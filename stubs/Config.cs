@@ -1,5 +1,5 @@
 // Stand-in for the game's modding API: translations and constants (Vintagestory.API.Config). Lang
-// holds the entries of the lang files that the host loaded, keyed "domain:key".
+// holds the game's own few entries and those of the lang files that the host loaded, keyed "domain:key".
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,7 +10,6 @@ namespace Vintagestory.API.Config
     public static class GlobalConstants
     {
         public const int GeneralChatGroup = 0;
-        public const string DefaultDomain = "game";
     }
 
     public static class Lang

@@ -1,5 +1,5 @@
 // Stand-in for the game itself: the entity types a side knows, entity and behaviour classes, spawning
-// through the game, and a client's entity texture atlas.
+// through the game, and a client's texture atlases for entities, items and displays.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,7 +16,6 @@ namespace Stubs
     public partial class GameSide : IClassRegistryAPI
     {
         public readonly List<EntityProperties> EntityTypes = new List<EntityProperties>();
-        public readonly Dictionary<string, GetMountableDelegate> Mountables = new Dictionary<string, GetMountableDelegate>();
         public TextureAtlas Atlas, ItemAtlas, DisplayAtlas;
         public ITextureAtlasAPI EntityTextureAtlas => Atlas;
         public ITextureAtlasAPI ItemTextureAtlas => ItemAtlas;
@@ -25,7 +24,7 @@ namespace Stubs
         public void RegisterEntity(string className, Type entity) => classes["entity:" + className] = entity;
         public void RegisterEntityBehaviorClass(string className, Type entityBehavior) => classes["entitybehavior:" + className] = entityBehavior;
         public void RegisterCollectibleBehaviorClass(string className, Type collectibleBehavior) => classes["collectiblebehavior:" + className] = collectibleBehavior;
-        public void RegisterMountable(string className, GetMountableDelegate mountableInstancer) => Mountables[className] = mountableInstancer;
+        public void RegisterMountable(string className, GetMountableDelegate mountableInstancer) { }
 
         internal Type EntityBehaviorClass(string code) =>
             classes.TryGetValue("entitybehavior:" + code, out var type) ? type : throw new InvalidOperationException($"no entity behaviour {code} is registered");

@@ -34,9 +34,6 @@ namespace Vintagestory.GameContent
         bool OnTryAttach(ItemSlot itemslot, int slotIndex, Entity toEntity);
         bool OnTryDetach(ItemSlot itemslot, int slotIndex, Entity fromEntity);
         void OnInteract(ItemSlot bagSlot, int slotIndex, Entity onEntity, EntityAgent byEntity, Vec3d hitPosition, EnumInteractMode mode, ref EnumHandling handled, Action onRequireSave);
-        void OnReceivedClientPacket(ItemSlot bagSlot, int slotIndex, Entity onEntity, IServerPlayer player, int packetid, byte[] data, ref EnumHandling handled, Action onRequireSave);
-        void OnEntityDeath(ItemSlot itemslot, int slotIndex, Entity onEntity, DamageSource damageSourceForDeath);
-        void OnEntityDespawn(ItemSlot itemslot, int slotIndex, Entity onEntity, EntityDespawnData despawn);
     }
 
     /// <summary>Named slots ("slots" in the entity type) that items attach to.</summary>

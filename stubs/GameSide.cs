@@ -67,7 +67,6 @@ namespace Stubs
                     if (system.ShouldLoad(Side)) Systems.Add(system);
                 }
             }
-            Systems.Sort((a, b) => a.ExecuteOrder().CompareTo(b.ExecuteOrder()));
             foreach (ModSystem system in Systems) system.StartPre(this);
             foreach (ModSystem system in Systems) system.Start(this);
             AddGameContent();
@@ -78,7 +77,6 @@ namespace Stubs
                 foreach (var block in Game.Server.placed) placed[block.Key] = block.Value;
             }
             foreach (CollectibleObject collectible in Items.Concat<CollectibleObject>(Blocks)) collectible.OnLoaded(this);
-            foreach (ModSystem system in Systems) system.AssetsLoaded(this);
             foreach (ModSystem system in Systems) system.AssetsFinalize(this);
             foreach (ModSystem system in Systems)
             {
@@ -113,9 +111,8 @@ namespace Stubs
         public IModLoader ModLoader => this;
         public T GetModSystem<T>() where T : ModSystem => Systems.OfType<T>().FirstOrDefault();
 
-        public readonly List<string> Privileges = new List<string>();
         public IPermissionManager Permissions => this;
-        public void RegisterPrivilege(string code, string shortDescription, bool adminAutoGrant = true) => Privileges.Add(code);
+        public void RegisterPrivilege(string code, string shortDescription, bool adminAutoGrant = true) { }
 
         /// <summary>The client's open dialogs, the last opened last.</summary>
         public readonly List<GuiDialog> Dialogs = new List<GuiDialog>();
@@ -147,11 +144,10 @@ namespace Stubs
 
         public readonly Dictionary<string, ChatCommand> Commands = new Dictionary<string, ChatCommand>();
         public IChatCommandApi ChatCommands => this;
-        public IChatCommand Create(string name) => Commands[name] = new ChatCommand(name, null);
+        public IChatCommand Create(string name) => Commands[name] = new ChatCommand(null);
 
         // ---- world ----
 
-        public ICoreAPI Api => this;
         public long ElapsedMilliseconds => Game.ElapsedMilliseconds;
         public IClientPlayer Player => Owner == null ? null : View(Owner);
         public IPlayer[] AllOnlinePlayers => Owner == null ? Game.Players.ToArray() : Game.Players.Select(View).ToArray();
@@ -306,7 +302,7 @@ namespace Stubs
 
         public void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler) => hotkeys[hotkeyCode].Handler = handler;
 
-        bool Down(GlKeys left) => KeyboardKeyState[(int)left] || KeyboardKeyState[(int)left + 1];
+        bool Down(GlKeys key) => KeyboardKeyState[(int)key];
 
         /// <summary>A hotkey is pressed while its key is down with the modifiers that it asks for.</summary>
         bool IsPressed(HotKey hotkey) => KeyboardKeyState[(int)hotkey.Key]
@@ -317,7 +313,7 @@ namespace Stubs
         void Fire(HotKey hotkey)
         {
             hotkey.NextRepeat = Game.ElapsedMilliseconds + 500;
-            hotkey.Handler?.Invoke(new KeyCombination { KeyCode = (int)hotkey.Key, Ctrl = Down(GlKeys.ControlLeft), Shift = Down(GlKeys.ShiftLeft), Alt = Down(GlKeys.AltLeft) });
+            hotkey.Handler?.Invoke(new KeyCombination());
         }
 
         /// <summary>The player presses or releases a key; a press fires the hotkeys that it completes.</summary>
@@ -326,8 +322,8 @@ namespace Stubs
             KeyboardKeyState[(int)key] = down;
             foreach (EntityAgent agent in new[] { Owner.Entity, Entities[Owner.Entity.EntityId] })
             {
-                ((EntityAgent)agent).Controls.CtrlKey = Down(GlKeys.ControlLeft);
-                ((EntityAgent)agent).Controls.ShiftKey = ((EntityAgent)agent).Controls.Sneak = Down(GlKeys.ShiftLeft);
+                agent.Controls.CtrlKey = Down(GlKeys.ControlLeft);
+                agent.Controls.Sneak = Down(GlKeys.ShiftLeft);
             }
             foreach (HotKey hotkey in hotkeys.Values)
             {
@@ -351,7 +347,6 @@ namespace Stubs
 
         public string PlayerUID => Of.PlayerUID;
         public string PlayerName => Of.PlayerName;
-        public string[] Privileges => Of.Privileges;
         public bool HasPrivilege(string privilegeCode) => Of.HasPrivilege(privilegeCode);
         public IPlayerInventoryManager InventoryManager => Of == side.Owner ? side.OwnInventory : Of.InventoryManager;
 

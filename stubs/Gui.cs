@@ -50,7 +50,6 @@ namespace Vintagestory.API.Client
         protected ICoreClientAPI capi;
         public GuiComposer SingleComposer;
         public bool IsOpened { get; private set; }
-        public abstract string ToggleKeyCombinationCode { get; }
 
         protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
 
@@ -66,11 +65,8 @@ namespace Vintagestory.API.Client
             if (!IsOpened) return false;
             IsOpened = false;
             ((GameSide)capi).Dialogs.Remove(this);
-            OnGuiClosed();
             return true;
         }
-
-        public virtual void OnGuiClosed() { }
         public virtual void Dispose() => TryClose();
     }
 }

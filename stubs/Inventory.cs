@@ -18,10 +18,9 @@ namespace Vintagestory.API.Common
 
     public abstract class InventoryBase
     {
-        public string InventoryID;
         public ICoreAPI Api;
 
-        protected InventoryBase(string inventoryId, ICoreAPI api) { InventoryID = inventoryId; Api = api; }
+        protected InventoryBase(string inventoryId, ICoreAPI api) { Api = api; }
 
         public abstract int Count { get; }
         public abstract ItemSlot this[int slotId] { get; set; }

@@ -37,7 +37,7 @@ namespace Vintagestory.API.Common
         public static bool operator !=(AssetLocation a, AssetLocation b) => !(a == b);
     }
 
-    public enum EnumHandHandling { NotHandled, Handled, PreventDefault, PreventDefaultAction, PreventDefaultAnimation }
+    public enum EnumHandHandling { NotHandled, PreventDefault, PreventDefaultAnimation }
 
     /// <summary>A variant state by group; a group that the code doesn't have reads as null.</summary>
     public class VariantDictionary : Dictionary<string, string>
@@ -114,10 +114,9 @@ namespace Vintagestory.API.Common
 
     public class ItemStackMergeOperation
     {
-        public IWorldAccessor World;
         public ItemSlot SourceSlot, SinkSlot;
         public int MovableQuantity, MovedQuantity;
-        public ItemStackMergeOperation(IWorldAccessor world, int requestedQuantity) { World = world; MovableQuantity = requestedQuantity; }
+        public ItemStackMergeOperation(IWorldAccessor world, int requestedQuantity) { MovableQuantity = requestedQuantity; }
     }
 
     public class CreativeTabAndStackList
@@ -170,7 +169,6 @@ namespace Vintagestory.API.Common
         public CollectibleObject Collectible;
         public int StackSize;
 
-        public ItemStack() { }
         public ItemStack(CollectibleObject collectible, int stacksize = 1) { Collectible = collectible; StackSize = stacksize; }
 
         public ITreeAttribute Attributes = new TreeAttribute();
@@ -178,7 +176,6 @@ namespace Vintagestory.API.Common
         public JsonObject ItemAttributes => Collectible.Attributes;
 
         public EnumItemClass Class => Collectible.ItemClass;
-        public int Id => Collectible.Id;
         public Item Item => Collectible as Item;
         public ItemStack Clone() => new ItemStack(Collectible, StackSize) { Attributes = Attributes.Clone() };
         public override string ToString() => $"{StackSize}x {Collectible?.Code}" + (Attributes.ToString() is var json && json != "{}" ? " " + json : "");
@@ -187,10 +184,9 @@ namespace Vintagestory.API.Common
     public class ItemSlot
     {
         public ItemStack Itemstack;
-        public InventoryBase Inventory;
 
         public ItemSlot() { }
-        public ItemSlot(InventoryBase inventory) { Inventory = inventory; }
+        public ItemSlot(InventoryBase inventory) { }
 
         public bool Empty => Itemstack == null;
         public int StackSize => Itemstack?.StackSize ?? 0;
@@ -216,10 +212,7 @@ namespace Vintagestory.API.Common
     }
 
     /// <summary>A slot that stands alone, as crafting previews use.</summary>
-    public class DummySlot : ItemSlot
-    {
-        public DummySlot(ItemStack stack = null) { Itemstack = stack; }
-    }
+    public class DummySlot : ItemSlot { }
 
     /// <summary>A player's inventory: the hotbar, of which one slot is active.</summary>
     public class PlayerInventoryManager : IPlayerInventoryManager

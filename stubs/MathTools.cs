@@ -8,11 +8,9 @@ namespace Vintagestory.API.MathTools
     {
         public double X, Y, Z;
 
-        public Vec3d() { }
         public Vec3d(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public Vec3d Add(double x, double y, double z) { X += x; Y += y; Z += z; return this; }
-        public Vec3d Clone() => new Vec3d(X, Y, Z);
         public double DistanceTo(Vec3d other) => Math.Sqrt((X - other.X) * (X - other.X) + (Y - other.Y) * (Y - other.Y) + (Z - other.Z) * (Z - other.Z));
 
         /// <summary>The point offset ahead along the view: yaw turns about the Y axis from +Z towards +X, pitch lifts the view.</summary>
@@ -32,7 +30,6 @@ namespace Vintagestory.API.MathTools
     {
         public int X, Y, Z;
 
-        public BlockPos() { }
         public BlockPos(int x, int y, int z) { X = x; Y = y; Z = z; }
 
         public BlockPos AddCopy(int dx, int dy, int dz) => new BlockPos(X + dx, Y + dy, Z + dz);

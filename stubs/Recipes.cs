@@ -29,7 +29,6 @@ namespace Vintagestory.API.Common
     {
         public string IngredientPattern;
         public Dictionary<string, CraftingRecipeIngredient> Ingredients;
-        public int Width, Height;
         public CraftingRecipeIngredient Output;
         public string CopyAttributesFrom;
         [JsonIgnore] public AssetLocation Name;

@@ -1,5 +1,5 @@
-// Stand-in for the game's modding API: meshes, the tesselator, texture atlases and mesh upload
-// (Vintagestory.API.Client), and the display-container mesh contract (Vintagestory.GameContent).
+// Stand-in for the game's modding API: Vec3f (Vintagestory.API.MathTools), meshes, the tesselator, texture
+// atlases and mesh upload (Vintagestory.API.Client), and the display-container mesh contract (Vintagestory.GameContent).
 // No rendering: a mesh is real vertex data, an atlas hands out ids, an upload hands out a reference.
 using System;
 using System.Collections.Generic;
@@ -20,8 +20,8 @@ namespace Vintagestory.API.MathTools
 
 namespace Vintagestory.API.Client
 {
-    public enum EnumItemRenderTarget { HandFp, HandTp, Gui, Ground }
-    public enum EnumReflectiveMode { None, Weak, Medium, Strong, Sparkly }
+    public enum EnumItemRenderTarget { HandFp }
+    public enum EnumReflectiveMode { None, Weak, Medium }
 
     public interface ITexPositionSource
     {
@@ -111,9 +111,8 @@ namespace Vintagestory.API.Client
     public class MultiTextureMeshRef : IDisposable
     {
         public readonly MeshData Mesh;
-        public bool Disposed;
         public MultiTextureMeshRef(MeshData mesh) { Mesh = mesh; }
-        public void Dispose() => Disposed = true;
+        public void Dispose() { }
     }
 
     public class ItemRenderInfo
@@ -159,7 +158,6 @@ namespace Vintagestory.GameContent
     public interface IContainedMeshSource
     {
         MeshData GenMesh(ItemStack itemstack, ITextureAtlasAPI targetAtlas, BlockPos atBlockPos);
-        string GetMeshCacheKey(ItemStack itemstack);
     }
 
     public class ContainedTextureSource : AtlasTextureSource

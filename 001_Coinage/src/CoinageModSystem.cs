@@ -38,7 +38,6 @@ namespace Coinage
             public long Id { get; set; }
         }
 
-        private ICoreClientAPI _capi;
         private ICoreServerAPI _sapi;
         private IClientNetworkChannel _clientChannel;
         private IServerNetworkChannel _serverChannel;
@@ -92,7 +91,6 @@ namespace Coinage
 
         public override void StartClientSide(ICoreClientAPI api)
         {
-            _capi = api;
             _clientChannel = api.Network.RegisterChannel("coinage")
                 .RegisterMessageType<CoinDataRequest>()
                 .RegisterMessageType<CoinShape>()
@@ -139,8 +137,7 @@ namespace Coinage
         }
 
         /// <summary>
-        /// A player's new shape or design: it needs the privilege and a name. It is stored under a
-        /// new id, written onto the blank tool in the player's active slot, and sent back.
+        /// A new shape or design needs the privilege and a name; otherwise the player is told why.
         /// </summary>
         private bool MayCreate(IServerPlayer player, string name)
         {
@@ -149,6 +146,10 @@ namespace Coinage
             return refusal == null;
         }
 
+        /// <summary>
+        /// A player's new shape (or design, below) is stored under a new id, written onto the blank
+        /// tool in the player's active slot, and sent back.
+        /// </summary>
         private void OnShapeSaved(IServerPlayer fromPlayer, CoinShape shape)
         {
             if (!MayCreate(fromPlayer, shape.Name)) return;

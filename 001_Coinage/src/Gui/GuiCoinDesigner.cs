@@ -14,6 +14,6 @@ namespace Coinage.Gui
         }
 
         protected override void Save() => capi.ModLoader.GetModSystem<CoinageModSystem>()
-            .SaveDesign(new CoinDesign { Name = DrawingName, Picture = Cells });
+            .SaveDesign(new CoinDesign { Name = _drawingName, Picture = _cells });
     }
 }

@@ -12,25 +12,23 @@ namespace Coinage.Gui
     /// </summary>
     internal abstract class GuiCoinDrawing : GuiDialog
     {
-        protected string Cells = new('.', CoinShape.GridSize * CoinShape.GridSize);
-        protected string DrawingName = "";
-
-        public override string ToggleKeyCombinationCode => null;
+        protected string _cells = new('.', CoinShape.GridSize * CoinShape.GridSize);
+        protected string _drawingName = "";
 
         protected GuiCoinDrawing(ICoreClientAPI capi, string dialogName) : base(capi)
         {
-            string rows = string.Join("/", Enumerable.Range(0, CoinShape.GridSize).Select(row => Cells.Substring(row * CoinShape.GridSize, CoinShape.GridSize)));
+            string rows = string.Join("/", Enumerable.Range(0, CoinShape.GridSize).Select(row => _cells.Substring(row * CoinShape.GridSize, CoinShape.GridSize)));
             SingleComposer = new GuiComposer(dialogName)
                 .AddElement("cells", new GuiElement { Value = rows, OnSet = SetCells })
-                .AddTextInput("name", text => DrawingName = text);
+                .AddTextInput("name", text => _drawingName = text);
         }
 
         private void SetCells(string rows)
         {
             string cells = rows.Replace("/", "");
-            if (cells.Length != Cells.Length || cells.Any(c => c != 'x' && c != '.'))
+            if (cells.Length != _cells.Length || cells.Any(c => c != 'x' && c != '.'))
                 throw new ArgumentException($"the grid is {CoinShape.GridSize} rows of {CoinShape.GridSize} cells, 'x' or '.'");
-            Cells = cells;
+            _cells = cells;
         }
 
         /// <summary>Adds the save and cancel buttons; subclasses call it after their own elements.</summary>

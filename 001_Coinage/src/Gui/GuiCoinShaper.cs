@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using Coinage.Classes.Enums;
 using Coinage.Database.Entities;
 using Vintagestory.API.Client;
@@ -13,12 +15,13 @@ namespace Coinage.Gui
 
         public GuiCoinShaper(ICoreClientAPI capi) : base(capi, "coinage-shaper")
         {
-            SingleComposer.AddDropDown("size", new[] { "sm", "md", "lg" }, 1,
-                value => _size = value == "sm" ? CoinSize.Small : value == "md" ? CoinSize.Medium : CoinSize.Large);
+            CoinSize[] sizes = Enum.GetValues<CoinSize>();
+            SingleComposer.AddDropDown("size", sizes.Select(size => size.AsShortString()).ToArray(), (int)_size,
+                value => _size = sizes.First(size => size.AsShortString() == value));
             AddButtons();
         }
 
         protected override void Save() => capi.ModLoader.GetModSystem<CoinageModSystem>()
-            .SaveShape(new CoinShape { Name = DrawingName, Size = _size, Outline = Cells });
+            .SaveShape(new CoinShape { Name = _drawingName, Size = _size, Outline = _cells });
     }
 }

@@ -25,15 +25,12 @@ namespace Coinage.Systems
 
         public bool TryGetMeshRef(string key, out MultiTextureMeshRef meshRef) => _meshRefs.TryGetValue(key, out meshRef);
 
-        public void SetMeshRef(string key, MultiTextureMeshRef meshRef)
-        {
-            if (_meshRefs.TryGetValue(key, out MultiTextureMeshRef old) && old != meshRef) old.Dispose();
-            _meshRefs[key] = meshRef;
-        }
+        public void SetMeshRef(string key, MultiTextureMeshRef meshRef) => _meshRefs[key] = meshRef;
 
         public override void Dispose()
         {
-            foreach (MultiTextureMeshRef meshRef in _meshRefs.Values) meshRef.Dispose();
+            foreach (MultiTextureMeshRef meshRef in _meshRefs.Values)
+                meshRef.Dispose();
             _meshRefs.Clear();
             _meshes.Clear();
         }
