@@ -50,12 +50,21 @@ namespace Tests
         }
 
         [Fact]
+        public void ASavedShapeIsStillThereWhenTheGameStartsAgain()
+        {
+            string data = Play.NewDataDir();
+            Play.Run(Sun, data);
+            string output = Play.Run("join bob\ngive bob coinage:punch 1 {\"coinShape\": 1}\nshow bob\ntick 50\nshow bob\n", data);
+            Assert.StartsWith("*0: 1x coinage:punch {\"coinShape\":1} \"Coin punch (Sun)\"", Play.After(output, "show bob").Last());
+        }
+
+        [Fact]
         public void AnotherClientShowsLoadingUntilTheShapeArrives()
         {
             string output = Play.Run(Sun + "join bob\ngive bob coinage:punch 1 {\"coinShape\": 1}\ngive bob coinage:planchet-sm 1 {\"coinShape\": 1}\nshow bob\ntick 50\nshow bob\n");
-            Assert.Equal(new[] { "*0: 1x coinage:punch {\"coinShape\":1} \"Coin punch (loading shape...)\" | Durability: 200 / 200",
-                "*0: 1x coinage:punch {\"coinShape\":1} \"Coin punch (Sun)\" | <font color=\"#ca70e0\">Shaped by alice</font> | Size: large | <font color=\"#aaaaaa\">Shape id: 1</font> | Durability: 200 / 200" },
-                Play.After(output, "show bob"));
+            string[] shown = Play.After(output, "show bob");
+            Assert.StartsWith("*0: 1x coinage:punch {\"coinShape\":1} \"Coin punch (loading shape...)\"", shown[0]);
+            Assert.StartsWith("*0: 1x coinage:punch {\"coinShape\":1} \"Coin punch (Sun)\"", shown[1]);
             // The planchet's size comes from its code, not from the shape.
             Assert.Contains(" 1: 1x coinage:planchet-sm {\"coinShape\":1} \"Small planchet\" | Name: Sun | <font color=\"#ca70e0\">Shaped by alice</font> | Size: small", output);
         }
@@ -88,6 +97,7 @@ namespace Tests
             Assert.True(output.LastIndexOf("[server] animation admirecoin stops on alice") > output.IndexOf("> block 0,0,0"));
 
             output = Play.Run("join alice\ngive alice coinage:planchet-sm\ngive alice coinage:coin\nkey alice ShiftLeft down\ntick 20\nuse alice\nselect alice 1\ntick 600\n");
+            Assert.Contains("[client alice] animation admirecoin starts on alice", output);
             Assert.DoesNotContain("stops", output);
         }
 

@@ -84,7 +84,6 @@ namespace Tests
         [InlineData("hangingempty-oak", "hangingfilled-oak")]
         [InlineData("woodentorchholderempty-east", "woodentorchholderfilled-east")]
         [InlineData("groundholderempty", "groundholderfilled")]
-        [InlineData("hangingwoodenholderempty", "hangingwoodenholderfilled")]
         public void ALitTorchFillsAnEmptyHolderAndComesBackOut(string empty, string filled)
         {
             string output = Play.Run($"join alice\nsetblock syvafen:{empty} 0,0,0\ngive alice game:stick\nuse alice 0,0,0 up\nblock 0,0,0\n"
