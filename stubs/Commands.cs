@@ -76,6 +76,6 @@ namespace Vintagestory.API.Server
 {
     public static class Privilege
     {
-        public const string chat = "chat";
+        public const string controlserver = "controlserver";
     }
 }

@@ -9,7 +9,7 @@ namespace Tests
     public class ShipwrightTests
     {
         // The boat is entity 2: alice joins first, as entity 1.
-        const string Boat = "join alice chat\nspawn shipwright:sailboat 0,0,0\n";
+        const string Boat = "join alice controlserver\nspawn shipwright:sailboat 0,0,0\n";
 
         [Fact]
         public void HarmonyIsKeyedByTheModIdAndDisposeClearsIt()
@@ -88,10 +88,10 @@ namespace Tests
         public void TextureDebugTogglesBothSidesAndDumpsWhatWasLogged()
         {
             string data = Play.NewDataDir();
-            string output = Play.Run(Boat + "join bob\nchat bob /shipwright texturedebug on\nchat alice /shipwright texturedebug on\ntick 50\n"
+            string output = Play.Run(Boat + "join bob chat\nchat bob /shipwright texturedebug on\nchat alice /shipwright texturedebug on\ntick 50\n"
                 + "give alice shipwright:artisanbrush\nuse alice 2\nuse alice 2\ntick 50\nchat alice /shipwright texturedebug dump\ntick 50\n"
                 + "chat alice /shipwright texturedebug off\ntick 50\nuse alice 2\ntick 50\n", data);
-            Assert.Contains("[chat bob] You don't have the privilege chat", output);
+            Assert.Contains("[chat bob] You don't have the privilege controlserver", output);
             Assert.Contains("[chat alice] [shipwright] texturedebug ON (server). Client enable requested.", output);
             Assert.Contains("[client alice] notification: [shipwright:Client] TextureDebug: Disabled (client) via server command.", output);
             Assert.DoesNotContain("AdvanceColor -> 3", output);

@@ -46,7 +46,7 @@ namespace shipwright
             api.ChatCommands
                 .Create("shipwright")
                 .WithDescription("Shipwright commands")
-                .RequiresPrivilege(Privilege.chat)
+                .RequiresPrivilege(Privilege.controlserver)
                 .BeginSubCommand("texturedebug")
                     .WithDescription("Toggle/inspect sail texture atlas caching & baking debug")
                     .BeginSubCommand("on")
