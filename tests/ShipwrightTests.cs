@@ -68,8 +68,8 @@ namespace Tests
         [Fact]
         public void ALanternCyclesItsStateAndPlaysItsSound()
         {
-            string output = Play.Run(Boat + "give alice shipwright:lantern-off\nattach alice 2 bow\nuse alice 2 bow\nentity 2\nuse alice 2 bow\nentity 2\n"
-                + "use alice 2 bow\nkey alice ControlLeft down\nuse alice 2 bow\nentity 2\n");
+            string output = Play.Run(Boat + "give alice shipwright:lantern-off\nattach alice 2 bow\nuse alice 2 bow\nentity 2\ntick 1100\nuse alice 2 bow\nentity 2\n"
+                + "tick 1100\nuse alice 2 bow\nkey alice ControlLeft down\nuse alice 2 bow\nentity 2\n");
             Assert.Equal(new[] { "shipwright:lantern-on", "shipwright:lantern-off", "shipwright:lantern-off" },
                 Play.After(output, "entity 2").Select(l => l.Substring(l.LastIndexOf(' ') + 1)));
             Assert.Equal(3, Play.Count(output, "[client alice] sound game:sounds/effect/latch at alice"));

@@ -85,7 +85,9 @@ public class CollectibleBehaviorInteractibleAttachment : CollectibleBehavior, IA
             // If no item is registered under the rebuilt code, the slot keeps its old stack.
             if (item != null)
             {
+                float lastPlayerMs = bagSlot.Itemstack.TempAttributes.GetFloat("lastPlayerMs", -99999);
                 bagSlot.Itemstack = new ItemStack(item);
+                bagSlot.Itemstack.TempAttributes.SetFloat("lastPlayerMs", lastPlayerMs);
                 bagSlot.MarkDirty();
                 onEntity.MarkShapeModified();
                 onRequireSave?.Invoke();
@@ -109,8 +111,7 @@ public class CollectibleBehaviorInteractibleAttachment : CollectibleBehavior, IA
 
             float interval = SoundTimer * 1000;
             long currentTime = _api.World.ElapsedMilliseconds;
-            // After a state change the slot holds a new stack, so this reads -99999 and the
-            // cooldown does not hold back the sound.
+            // A state change carries the time over to the new stack, so the cooldown still holds.
             float lastAction = bagSlot.Itemstack.TempAttributes.GetFloat("lastPlayerMs", -99999);
 
             // Defensive against reset
