@@ -243,6 +243,9 @@ namespace Example
                 case "block":
                     output.WriteLine(game.Server.GetBlock(ParseBlockPos(Arg(1))).Code);
                     break;
+                case "claim":
+                    game.LandClaims.Add((game.Player(Arg(1)).PlayerName, ParseBlockPos(Arg(2)), ParseBlockPos(Arg(3))));
+                    break;
                 case "break":
                     game.Break(game.Player(Arg(1)), ParseBlockPos(Arg(2)));
                     break;

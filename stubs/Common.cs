@@ -105,6 +105,15 @@ namespace Vintagestory.API.Common
         EntityProperties GetEntityType(AssetLocation entityCode);
         void SpawnEntity(Entity entity);
         void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1);
+        ILandClaimAPI Claims { get; }
+    }
+
+    public enum EnumBlockAccessFlags { BuildOrBreak = 1 }
+
+    public interface ILandClaimAPI
+    {
+        /// <summary>Whether the player may do this at pos; a refusal is told to the player.</summary>
+        bool TryAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag);
     }
 
     public interface IPlayer

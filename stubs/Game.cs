@@ -26,6 +26,8 @@ namespace Stubs
         public GameSide Server;
         public readonly List<ServerPlayer> Players = new List<ServerPlayer>();
         public readonly Dictionary<string, GameSide> Clients = new Dictionary<string, GameSide>();
+        /// <summary>Land claims: the owner's name and the area's two opposite corners, both inside it.</summary>
+        public readonly List<(string Owner, BlockPos Start, BlockPos End)> LandClaims = new List<(string Owner, BlockPos Start, BlockPos End)>();
         readonly Queue<Action> packets = new Queue<Action>();
         long nextEntityId = 1;
 

@@ -1,5 +1,6 @@
 // Stand-in for the game itself: what a side's world holds. The game's own handful of content, the
-// parts' item and block types (variant groups expanded) and grid recipes, the placed blocks, configs.
+// parts' item and block types (variant groups expanded) and grid recipes, the placed blocks, land
+// claims, configs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,7 +13,7 @@ using Vintagestory.API.MathTools;
 
 namespace Stubs
 {
-    public partial class GameSide : IBlockAccessor
+    public partial class GameSide : IBlockAccessor, ILandClaimAPI
     {
         public readonly List<Item> Items = new List<Item>();
         public readonly List<Block> Blocks = new List<Block>();
@@ -125,6 +126,20 @@ namespace Stubs
                 if (blockId == 0) side.placed.Remove(pos);
                 else side.placed[pos.Copy()] = blockId;
             }
+        }
+
+        // ---- land claims: a player may build only where no other player's claim reaches ----
+
+        public ILandClaimAPI Claims => this;
+
+        public bool TryAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag)
+        {
+            static bool Between(int value, int a, int b) => value >= Math.Min(a, b) && value <= Math.Max(a, b);
+            var claim = Game.LandClaims.FirstOrDefault(c => c.Owner != player?.PlayerName
+                && Between(pos.X, c.Start.X, c.End.X) && Between(pos.Y, c.Start.Y, c.End.Y) && Between(pos.Z, c.Start.Z, c.End.Z));
+            if (claim.Owner == null) return true;
+            Print($"{player?.PlayerName} may not {accessFlag} at {pos}: the land is claimed by {claim.Owner}");
+            return false;
         }
 
         public void SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)

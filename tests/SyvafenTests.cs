@@ -20,8 +20,9 @@ namespace Tests
         {
             string data = Play.NewDataDir();
             string output = Play.Run("", data);
-            Assert.Contains("\"HolderRecipeType\": \"torchholder-default\"", File.ReadAllText(Path.Combine(data, "ModConfig", "NDLTorchHolders", "syvafen.json")));
-            Assert.Contains("[server] notification: NDLTorchholders: Selected recipe = torchholder-default", output);
+            Assert.Contains("\"HolderRecipeType\": \"default\"", File.ReadAllText(Path.Combine(data, "ModConfig", "NDLTorchHolders", "syvafen.json")));
+            Assert.Contains("[server] notification: NDLTorchholders: Selected recipe = default", output);
+            Assert.Contains("[server] notification: NDLTorchholders: Removed 2 recipes", output);
         }
 
         [Fact]
@@ -56,7 +57,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ANonSolidFaceOrAnOccupiedSpotPlacesNothing()
+        public void ANonSolidFaceAnOccupiedSpotOrClaimedLandPlacesNothing()
         {
             string output = Play.Run(Setup + "give alice syvafen:woodenholder-oak 3\nuse alice 0,0,0 up\nuse alice 0,1,0 up\nuse alice 0,0,0 up\n"
                 + "setblock game:air 0,0,0\nuse alice 0,0,0 west\nblock 0,2,0\nblock -1,0,0\nshow alice\n");
@@ -66,6 +67,13 @@ namespace Tests
             Assert.Contains("> block 0,2,0\ngame:air", output);
             Assert.Contains("> block -1,0,0\ngame:air", output);
             Assert.Contains("*0: 2x syvafen:woodenholder-oak", output);
+
+            output = Play.Run(Setup + "join bob\nclaim bob -1,1,-1 1,1,1\ngive alice syvafen:woodenholder-oak\ngive alice syvafen:woodentorchholder\n"
+                + "use alice 0,0,0 up\nselect alice 1\nuse alice 0,0,0 up\nblock 0,1,0\nshow alice\n");
+            Assert.Equal(2, Play.Count(output, "[server] alice may not BuildOrBreak at 0,1,0: the land is claimed by bob"));
+            Assert.Contains("> block 0,1,0\ngame:air", output);
+            Assert.Contains(" 0: 1x syvafen:woodenholder-oak", output);
+            Assert.Contains("*1: 1x syvafen:woodentorchholder", output);
         }
 
         [Fact]

@@ -115,7 +115,7 @@ namespace syvafen
         /// </summary>
         public class HolderConfig
         {
-            public string HolderRecipeType { get; set; } = "torchholder-default";
+            public string HolderRecipeType { get; set; } = "default";
         }
     }
 }

@@ -73,6 +73,13 @@ namespace syvafen.src.legacy
             byEntity.Api.Logger.Notification($"NDL-WoodenTorchHolders: Target position: {targetPos.X}, {targetPos.Y}, {targetPos.Z}");
             byEntity.Api.Logger.Notification("NDL-WoodenTorchHolders: Holder Selection: " + holder);
 
+            // Land that another player has claimed is left as it is.
+            if (!byEntity.World.Claims.TryAccess((byEntity as EntityPlayer)?.Player, targetPos, EnumBlockAccessFlags.BuildOrBreak))
+            {
+                handling = EnumHandHandling.PreventDefault;
+                return;
+            }
+
             // Check if the target position is already occupied
             if (byEntity.World.BlockAccessor.GetBlock(targetPos).BlockId == 0)
             {

@@ -43,6 +43,13 @@ namespace syvafen.src.legacy
                 : blockSel.Face.Code == "down" ? "syvafen:hangingempty-" + plank
                 : "syvafen:wallempty-" + plank;
 
+            // Land that another player has claimed is left as it is.
+            if (!byEntity.World.Claims.TryAccess((byEntity as EntityPlayer)?.Player, targetPos, EnumBlockAccessFlags.BuildOrBreak))
+            {
+                handling = EnumHandHandling.PreventDefault;
+                return;
+            }
+
             if (byEntity.World.BlockAccessor.GetBlock(targetPos).BlockId == 0)
             {
                 Block placedHolder = byEntity.World.BlockAccessor.GetBlock(new AssetLocation(holder));
