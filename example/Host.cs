@@ -92,7 +92,8 @@ namespace Example
                     var stack = new ItemStack(collectible, words.Length > 3 ? int.Parse(Arg(3)) : 1);
                     if (words.Length > 4) stack.Attributes = new TreeAttribute(JObject.Parse(Rest(4)));
                     string given = stack.ToString();
-                    output.WriteLine(player.Inventory.TryGiveItemstack(stack) ? $"gave {given} to {player.PlayerName}" : $"{player.PlayerName} has no room");
+                    output.WriteLine(player.Inventory.TryGiveItemstack(stack) ? $"gave {given} to {player.PlayerName}"
+                        + (stack.StackSize > 0 ? $", {stack.StackSize} did not fit" : "") : $"{player.PlayerName} has no room");
                     break;
                 }
                 case "select":

@@ -168,7 +168,7 @@ namespace Stubs
             if (index < 0) throw new ArgumentException($"entity {entityId} has no slot {slotName}");
             if (attach) return attachable.TryAttach(index, player.Inventory.ActiveHotbarSlot, player.Entity) ? "attached" : "not attached";
             ItemStack taken = attachable.TryDetach(index, player.Entity);
-            if (taken != null && !player.Inventory.TryGiveItemstack(taken)) Server.SpawnItemEntity(taken, Server.Entities[entityId].Pos.XYZ);
+            if (taken != null && (!player.Inventory.TryGiveItemstack(taken) || taken.StackSize > 0)) Server.SpawnItemEntity(taken, Server.Entities[entityId].Pos.XYZ);
             return taken != null ? "detached" : "not detached";
         }
 
@@ -192,7 +192,7 @@ namespace Stubs
                     slot.Itemstack.Collectible.SetDurability(slot.Itemstack, slot.Itemstack.Collectible.GetRemainingDurability(slot.Itemstack) - 1);
             }
             string made = output.Itemstack.ToString();
-            if (!player.Inventory.TryGiveItemstack(output.Itemstack)) Server.SpawnItemEntity(output.Itemstack, player.Entity.Pos.XYZ);
+            if (!player.Inventory.TryGiveItemstack(output.Itemstack) || output.Itemstack.StackSize > 0) Server.SpawnItemEntity(output.Itemstack, player.Entity.Pos.XYZ);
             return $"{player.PlayerName} crafts {made}";
         }
 
@@ -257,7 +257,7 @@ namespace Stubs
             {
                 string given = drop.ToString();
                 if (player.Inventory.TryGiveItemstack(drop)) Output($"{player.PlayerName} gets {given}");
-                else Server.SpawnItemEntity(drop, pos.ToVec3d());
+                if (drop.StackSize > 0) Server.SpawnItemEntity(drop, pos.ToVec3d());
             }
         }
 

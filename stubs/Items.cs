@@ -221,13 +221,12 @@ namespace Vintagestory.API.Common
         public int ActiveHotbarSlotNumber { get; set; }
         public ItemSlot ActiveHotbarSlot => Hotbar[ActiveHotbarSlotNumber];
 
-        /// <summary>Fills matching stacks first, then empty slots; false, and nothing moved, when it doesn't all fit.</summary>
+        /// <summary>Fills matching stacks first, then empty slots, as far as they take it; what doesn't fit stays in
+        /// the stack. True when anything moved.</summary>
         public bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false)
         {
             if (itemstack == null || itemstack.StackSize <= 0) return false;
-            int room = Hotbar.Sum(s => s.Empty ? itemstack.Collectible.MaxStackSize
-                : s.Itemstack.Collectible == itemstack.Collectible && s.Itemstack.Attributes.ToString() == itemstack.Attributes.ToString() ? Math.Max(0, s.MaxSlotStackSize - s.StackSize) : 0);
-            if (room < itemstack.StackSize) return false;
+            int before = itemstack.StackSize;
             foreach (ItemSlot slot in Hotbar.Where(s => !s.Empty).Concat(Hotbar.Where(s => s.Empty)))
             {
                 if (itemstack.StackSize == 0) break;
@@ -237,7 +236,7 @@ namespace Vintagestory.API.Common
                 slot.Itemstack.StackSize += moved;
                 itemstack.StackSize -= moved;
             }
-            return true;
+            return itemstack.StackSize < before;
         }
     }
 }

@@ -87,6 +87,10 @@ namespace Tests
             string output = Play.Run(Setup + "give bob game:torch-basic-lit-up 640\n" + BothHold + "tick 1000\nshow alice\n");
             Assert.Equal(1, Play.Count(output, "[chat alice] bob has no room for that."));
             Assert.Contains("*0: 5x game:stick", output);
+
+            output = Play.Run(Setup + "give bob game:torch-basic-lit-up 576\ngive bob game:stick 62\nkey alice ControlLeft down\n" + BothHold + "show alice\n");
+            Assert.Equal(1, Play.Count(output, "[chat alice] bob has no room for that."));
+            Assert.Contains("*0: 3x game:stick", output);
         }
 
         [Fact]

@@ -547,12 +547,12 @@ namespace HandToHandMod
                 amount = fromInv.StackSize;
             }
 
-            // The stack is taken out before the give attempt. On failure the taken amount goes back
-            // onto what stayed in the slot.
+            // The stack is taken out before the give attempt. On failure, or when only part of it
+            // fit, what was not given goes back onto what stayed in the slot.
             ItemStack giveStack = fromInv.TakeOut(amount);
             // The second argument is false.
             bool gaveItems = targetPlayer.InventoryManager.TryGiveItemstack(giveStack, false);
-            if (!gaveItems)
+            if (!gaveItems || giveStack.StackSize > 0)
             {
                 if (fromInv.Empty)
                 {
