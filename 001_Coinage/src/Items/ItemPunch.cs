@@ -138,11 +138,11 @@ namespace Coinage.Items
 
         public override void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo)
         {
-            // If this punch has a valid design selected, override the default mesh and render it
-            long? designId = itemstack.GetCoinDesignId();
-            // Only punches with a design id get a cached or freshly built mesh here; the others
+            // If this punch has a valid shape selected, override the default mesh and render it
+            long? shapeId = itemstack.GetCoinShapeId();
+            // Only punches with a shape id get a cached or freshly built mesh here; the others
             // keep the model from the base class.
-            if (designId != null)
+            if (shapeId != null)
             {
                 string renderCacheKey = GetMeshCacheKey(itemstack);
                 if (_meshCacheSystem.TryGetMeshRef(renderCacheKey, out MultiTextureMeshRef rotatableRef))
