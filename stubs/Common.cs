@@ -112,7 +112,7 @@ namespace Vintagestory.API.Common
 
     public interface ILandClaimAPI
     {
-        /// <summary>Whether the player may do this at pos; a refusal is told to the player.</summary>
+        /// <summary>Whether the player may do this at pos; a refusal is printed.</summary>
         bool TryAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag);
     }
 
