@@ -22,7 +22,7 @@ namespace Coinage.Items
     /// </summary>
     internal sealed class ItemPlanchet : ItemShapableMetalDisc
     {
-        public new const string Identifier = "planchet";
+        public const string Identifier = "planchet";
         public ItemPlanchet() : base(Identifier)
         {
 

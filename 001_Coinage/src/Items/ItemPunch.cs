@@ -18,7 +18,7 @@ namespace Coinage.Items
     /// </summary>
     internal sealed class ItemPunch : ItemShapable
     {
-        public new const string Identifier = "punch";
+        public const string Identifier = "punch";
         private GuiCoinShaper _dialog;
 
         public ItemPunch() : base(Identifier)

@@ -22,7 +22,7 @@ namespace Coinage.Items
         protected ICoreClientAPI _capi;
         protected CoinageMeshCacheSystem _meshCacheSystem;
 
-        internal abstract GenMeshResult GenMesh(global::Vintagestory.API.Common.ItemStack itemstack, ITextureAtlasAPI targetAtlas, global::Vintagestory.API.Client.ITexPositionSource texPositionSourceOverride = null);
+        internal abstract GenMeshResult GenMesh(ItemStack itemstack, ITextureAtlasAPI targetAtlas, ITexPositionSource texPositionSourceOverride = null);
 
         public ItemShapable(string name)
         {
