@@ -272,12 +272,11 @@ namespace HandToHandMod
             {
                 if (retries > 0)
                 {
-                    bool rememberedState = isHoldingR;
                     // A delay of 0 runs the retry on a later tick, not immediately, so the retry
                     // budget of 3 spans a few frames. RETRY_DELAY is not applied here.
                     capi.Event.RegisterCallback((float dtCallback) =>
                     {
-                        AttemptStartOrStopAnimationFromBroadcast(playerUID, rememberedState, retries - 1);
+                        AttemptStartOrStopAnimationFromBroadcast(playerUID, isHoldingR, retries - 1);
                     }, 0);
                 }
             }
@@ -322,7 +321,7 @@ namespace HandToHandMod
             if (targetEntity is EntityPlayer targetPlayer)
             {
                 IPlayer? otherPlayer = api.World.AllOnlinePlayers
-                    .FirstOrDefault(p => p.Entity == (Entity)targetPlayer);
+                    .FirstOrDefault(p => p.Entity == targetPlayer);
                 if (otherPlayer != null && otherPlayer.PlayerUID != player.PlayerUID)
                 {
                     var reqPayload = new { PlayerUID = otherPlayer.PlayerUID, CtrlPressed = ctrlPressed };
@@ -388,7 +387,7 @@ namespace HandToHandMod
 
                     string fromUID = fromPlayer.PlayerUID;
                     var pairKey = (fromUID, targetUID);
-                    var targetPlayer = serverApi?.World.AllOnlinePlayers.OfType<IServerPlayer>().FirstOrDefault(p => (p as IPlayer).PlayerUID == targetUID);
+                    var targetPlayer = serverApi?.World.AllOnlinePlayers.OfType<IServerPlayer>().FirstOrDefault(p => p.PlayerUID == targetUID);
 
                     bool senderHoldingR = serverPlayersHoldingR.TryGetValue(fromUID, out var senderHolding) && senderHolding;
                     bool targetHoldingR = targetPlayer != null &&
@@ -521,7 +520,7 @@ namespace HandToHandMod
                     {
                         if (modConfig.ShowLogsInChat && modConfig.ShowNoTargetMessage)
                         {
-                            var noTargetPlayer = serverApi?.World.AllOnlinePlayers.OfType<IServerPlayer>().FirstOrDefault(p => (p as IPlayer).PlayerUID == playerUID);
+                            var noTargetPlayer = serverApi?.World.AllOnlinePlayers.OfType<IServerPlayer>().FirstOrDefault(p => p.PlayerUID == playerUID);
                             if (noTargetPlayer != null)
                             {
                                 string msgText = Localize(noTargetPlayer, "handtohand:notarget");
