@@ -96,7 +96,7 @@ namespace syvafen
             // "clay".
             api.World.Logger.Notification($"NDLTorchholders: Selected recipe = {selected}");
 
-            // Step 1: Remove the OPPOSITE recipe group
+            // Remove the OPPOSITE recipe group
             int removed = api.World.GridRecipes.RemoveAll(r =>
                 r.Name != null &&
                 r.Name.Domain == "syvafen" &&
